@@ -1,0 +1,112 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace jalberio
+{
+	// 动态缓冲区：不做缩容操作
+	public class NetBuffer
+	{
+		public static int MAX_BUFFER_LENGTH = (1024*1024*1024); 
+
+		byte[]                  _buffer;
+		int                     _length; 
+
+		#region N NetBuffer(byte[])
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public NetBuffer(byte[] b)
+		{
+			_buffer = b;
+			_length = b.Length;
+		}
+		#endregion
+
+		#region N NetBuffer(int)
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public NetBuffer(int iniSize = 32)
+		{
+			_buffer = new byte[iniSize];
+		}
+		#endregion
+		
+		#region void Swap(NetBuffer)
+		// 将缓冲区转交给buf，自身清空
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Swap(NetBuffer buf)
+		{
+			buf._buffer = _buffer;
+			buf._length = _length;
+			_buffer = null;
+			_length = 0;
+		}
+		#endregion
+
+		#region void Resize(int)
+		// 调整缓冲区大小, 如果当前缓冲区比指定长度小， 那么容量成倍增长直到不小于指定长度。
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Resize(int size)
+		{
+			if (size <= capcity)
+				return ;
+
+			int ncap = capcity;
+
+            if (capcity == 0)
+                ncap = 32;
+
+			do
+			{
+				ncap *= 2;
+
+			} while (ncap < size);
+
+			byte[] nbuffer = new byte[ncap];
+
+			_buffer.CopyTo(nbuffer, 0);
+
+			_buffer = nbuffer;
+		}
+		#endregion
+		
+		#region byte[] buffer
+		public byte[] buffer {
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get { return _buffer;}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set { _buffer = value; }
+		}
+		#endregion
+
+		#region int capcity
+		public int capcity {
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get{ return  _buffer.Length;}
+		}
+		#endregion
+
+		#region int length
+		public int length{ 
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get{ return _length;}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set{ _length=value;}
+		}
+		#endregion
+
+		#region byte[] data
+		public byte[] data	{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get 
+			{
+				if (length == capcity)
+					return buffer;
+
+				byte[] bd = new byte[length];
+
+				Array.Copy(buffer, 0, bd, 0, length);
+
+				return bd;
+			}
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,211 @@
+using System;
+
+namespace jalberio
+{
+	public class Call
+	{
+		
+		public Int64	_time_out_tick;
+		public UInt32	_call_id;
+		public UInt16	_method_id;
+		public string _service_name;
+		public string _method_name;
+		public bool		_ready;
+		public bool		_hasexception;
+		public bool		_one_way;
+		protected runtime_exception _exception;
+		public byte _service_type;
+		
+		private NetOutStream	os_;
+		private NetBuffer buff_;
+		private NetBuffer oos_buff_ = new NetBuffer(48);
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public virtual void NotifyReady			() {}
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public virtual void NotifyException		() {}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public Call()
+		{
+			os_ = new NetOutStream(oos_buff_);
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public Call(UInt16 method_id, bool one_way)
+		{
+			_method_id = method_id;
+			_one_way = one_way;
+
+			os_ = new NetOutStream(oos_buff_);
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void SetDebugInfo(string inf_name, string method_name)
+		{
+			_service_name = inf_name;
+			_method_name = method_name;
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void Id(UInt32 id)
+		{
+			_call_id = id;
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public bool Oneway			() { return _one_way; }
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public bool Ready			() { return _ready; }
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public bool Exception		() { return _hasexception; }
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public UInt32 Id			() { return _call_id; }
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public UInt16 MethodId	() { return _method_id; }
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void SetServiceType(byte type) { _service_type = type; }
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void SetCount(int count)
+		{
+			os_.WriteCount(count);
+		}
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void Set(int index, object obj)
+		{
+			Serializer.Save(os_, index, obj.GetType(), obj);
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public T Get<T>(int index)
+		{
+			return (T)Get(index, typeof(T));
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public object Get(int index, Type type)
+		{
+			object _obj = null;
+
+			NetInStream ins = new NetInStream(buff_);
+			while (ins.GetReadLength() >= 2)
+			{
+				UInt16 id = (UInt16)ins.ReadCount();
+
+				UInt16 fi = Serializer.ParseFieldIndex(id);
+				Serializer.DataType dt = Serializer.ParseDataType(id);
+
+				if (fi == index)
+				{
+					Serializer.Load(ins, dt, type, ref _obj);
+					break;
+				}
+				else
+				{
+					Serializer.SkipBuffer(dt, ins);
+				}
+			}
+			return _obj;
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public NetInStream GetInStream()
+		{
+			return new NetInStream(buff_);
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void Outgoing(NetBuffer os) { oos_buff_.Swap(os); }
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void WaitTimeout(int timeout)
+		{
+			_time_out_tick = DateTime.Now.AddMilliseconds(timeout).Ticks;
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void Incoming(NetBuffer buf)
+		{
+			buff_ = buf;
+			_ready = true;
+			NotifyReady();
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void Timeout()
+		{
+			SystemLog.Error("timeout call_id=" + _call_id + ",method_name=" + _method_name);
+			ExceptionRequestTimeout ex = new ExceptionRequestTimeout(_service_name,  _method_name);
+			Exception((runtime_exception)ex);
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void Exception(runtime_exception e)
+		{
+			_exception = e;
+			SystemLog.Debug("method_name=" + _method_name + ",exception:" + e.GetType().Name + ":" + Serializer.ToJson(e.GetType(), e));
+			NotifyException();
+			return;
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public bool CheckTimeout(Int64 tick)
+		{
+			if (_time_out_tick != 0 && tick >= _time_out_tick)
+			{
+				return true;
+			}
+			return false;
+		}
+	}
+
+	//同步调用
+	public class SyncCall : Call
+	{
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public SyncCall(UInt16 method_id) : base(method_id, false) { }
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public override void NotifyException() { _hasexception = true; }
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void ThrowException()
+		{
+			throw _exception;
+		}
+	}
+
+	//异步调用
+	public class AsyncCall : Call
+	{
+		public Callback<runtime_exception> onException;
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public AsyncCall()
+		{
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void Init(UInt16 method_id, bool one_way, Callback<runtime_exception> exception_callback)
+		{
+			_method_id = method_id;
+			_one_way = one_way;
+			onException = exception_callback;
+		}
+
+		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public override void NotifyException()
+		{
+			_hasexception = true;
+
+			if (onException != null)
+			{
+				onException(_exception);
+			}
+		}
+	}
+	
+}

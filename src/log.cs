@@ -1,0 +1,5 @@
+namespace jalberio
+{
+	public class NetLog : LogSystem<NetLog>{ }
+	public class SystemLog : LogSystem<SystemLog> { }
+}
