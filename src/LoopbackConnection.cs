@@ -1,7 +1,7 @@
 namespace jalberio
 {
-	using System;
-	using System.Runtime.CompilerServices;
+	using global::System;
+	using global::System.Runtime.CompilerServices;
 
 	public class LoopbackConnection : NetConnection
 	{
@@ -62,7 +62,7 @@ namespace jalberio
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public ConnectionType GetConnectionType()
 		{
-			return NetConnection.ConnectionType.CT_loopback;
+			return ConnectionType.CT_loopback;
 		}
 		#endregion
 
@@ -77,7 +77,7 @@ namespace jalberio
 			}
 			else
 			{
-				LogSystem<NetLog>.Error("{0}", new System.Exception());
+				LogSystem<NetLog>.Error("{0}", new global::System.Exception());
 			}
 		}
 		#endregion

@@ -178,14 +178,14 @@ namespace jalberio
 					NetConnection conn = ObjectProxy.GetCurrentConn();
 					SessionImp	session = null ;
 
-					if(conn!=null && conn.GetConnectionType() == SessionEndpointType.SEPT_acceptor)
+					if(conn!=null && conn.GetConnectionType() == ConnectionType.CT_outgoing)
 					{
 							session = session_manager_.GetOutgoingSession(current_remote_addr_,ObjectProxy.GetCurrentSessionId());				
 					}
 
 					ObjectProxy proxy = StubManager.Instance.CreateStub(loc.interface_name,loc.identity); 
 					
-					if(conn!=null && conn.GetConnectionType() == SessionEndpointType.SEPT_acceptor)
+					if(conn!=null && conn.GetConnectionType() == ConnectionType.CT_outgoing)
 					{
 							Addr	addr = new Addr(session.GetRemoteAddr());
 							List<Addr>	vec = new List<Addr>();

@@ -4,7 +4,13 @@ namespace jalberio
 {
 	public class Call
 	{
-		
+		public enum ResponseCode
+		{
+			RESPONSE_OK = 1,
+			RESPONSE_ERROR = 2,
+			RESPONSE_EXCEPTION = 3,
+		}
+
 		public Int64	_time_out_tick;
 		public UInt32	_call_id;
 		public UInt16	_method_id;

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using Hashtable=System.Collections.Hashtable;
 
 namespace jalberio
@@ -16,11 +18,11 @@ public sealed class TimeSnapshot
 	[ThreadStatic] static TimeSnapshot s_instance = null;
 	static TimeSnapshot getInstance() { return s_instance==null?(s_instance=new TimeSnapshot()):s_instance; }
 	
-	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public static void Start() { getInstance().start(); }
-	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public static long End() { return getInstance().end(); }
-	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public static long DoCheckPoint() { return getInstance().checkpoint(); }
 	
 	      void start() { 
@@ -38,6 +40,32 @@ public sealed class TimeSnapshot
 		m_lastTime = c;
 		return df;
 	}
+}
+
+public static class TimeUtility
+{
+	public static long currentTimeMillis
+	{
+		get { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
+	}
+
+	public static long GetElapsedTimeUs()
+	{
+		return (long)(Stopwatch.GetTimestamp() * (1000000.0 / Stopwatch.Frequency));
+	}
+}
+
+public static class CryptUtil
+{
+	// 握手挑战的应答: 挑战串的SHA-256摘要
+	public static string Challenge(string challenge)
+	{
+		return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(challenge)));
+	}
+}
+
+public enum LocalError {
+	LE_BAD_CAST = 12,
 }
 }
 

@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace jalberio.tests
+{
+	public enum Color { Red = 1, Blue = 2 }
+
+	public class Base
+	{
+		[ProtoMember(1)]
+		public int id;
+	}
+
+	public class Sample : Base
+	{
+		[ProtoMember(1)]
+		public string name = "";
+		[ProtoMember(2)]
+		public List<long> values = new List<long>();
+		[ProtoMember(3)]
+		public Dictionary<string, double> scores = new Dictionary<string, double>();
+		[ProtoMember(4)]
+		public Addr addr = new Addr();
+		[ProtoMember(5)]
+		public Color color;
+		[ProtoMember(6)]
+		public NetBuffer raw;
+		[ProtoMember(7, true, false)]
+		public List<int> packed = new List<int>();
+		[ProtoMember(8, false, true)]
+		public Dictionary<string, string> json = new Dictionary<string, string>();
+		[ProtoMember(9)]
+		public Base missing;
+	}
+
+	public class JsonSample : Base
+	{
+		[ProtoMember(1)]
+		public string text = "";
+		[ProtoMember(2)]
+		public List<int> numbers = new List<int>();
+		[ProtoMember(3)]
+		public Dictionary<string, string> tags = new Dictionary<string, string>();
+		[ProtoMember(4)]
+		public Color color;
+		[ProtoMember(5)]
+		public bool flag;
+		[ProtoMember(6)]
+		public double ratio;
+		[ProtoMember(7)]
+		public Base inner = new Base();
+	}
+
+	public class SerializerTests
+	{
+		[Fact]
+		public void ProtoMemberClassRoundTrips()
+		{
+			Sample s = new Sample();
+			s.id = -7;
+			s.name = "名字";
+			s.values.AddRange(new long[] { 1, -2, long.MaxValue });
+			s.scores["a"] = 1.5;
+			s.addr = new Addr("127.0.0.1", 9000);
+			s.color = Color.Blue;
+			s.raw = new NetBuffer(new byte[] { 1, 2, 3 });
+			s.packed.AddRange(new[] { 300, -1 });
+			s.json["k"] = "v \"q\"";
+
+			NetBuffer buf = new NetBuffer();
+			Serializer.Save(new NetOutStream(buf), 0, typeof(Sample), s);
+			Sample back = Serializer.Load<Sample>(new NetInStream(buf), 0);
+
+			Assert.Equal(-7, back.id);
+			Assert.Equal("名字", back.name);
+			Assert.Equal(s.values, back.values);
+			Assert.Equal(1.5, back.scores["a"]);
+			Assert.Equal("127.0.0.1:9000", back.addr.ToString());
+			Assert.Equal(Color.Blue, back.color);
+			Assert.Equal(new byte[] { 1, 2, 3 }, back.raw.data);
+			Assert.Equal(s.packed, back.packed);
+			Assert.Equal(s.json, back.json);
+			Assert.Null(back.missing);
+		}
+
+		[Fact]
+		public void JsonRoundTrips()
+		{
+			JsonSample s = new JsonSample();
+			s.id = 3;
+			s.text = "line\n\"quoted\" \\ 中";
+			s.numbers.AddRange(new[] { 5, -6 });
+			s.tags["x"] = "y";
+			s.color = Color.Red;
+			s.flag = true;
+			s.ratio = 0.25;
+			s.inner.id = 42;
+
+			object o = null;
+			Serializer.FromJson(Serializer.ToJson(typeof(JsonSample), s), typeof(JsonSample), ref o);
+			JsonSample back = (JsonSample)o;
+
+			Assert.Equal(3, back.id);
+			Assert.Equal(s.text, back.text);
+			Assert.Equal(s.numbers, back.numbers);
+			Assert.Equal(s.tags, back.tags);
+			Assert.Equal(Color.Red, back.color);
+			Assert.True(back.flag);
+			Assert.Equal(0.25, back.ratio);
+			Assert.Equal(42, back.inner.id);
+		}
+
+		[Fact]
+		public void FromJsonRejectsText()
+		{
+			object o = null;
+			Assert.Throws<ExceptionStreamError>(() => Serializer.FromJson("not json", typeof(JsonSample), ref o));
+		}
+
+		[Fact]
+		public void TruncatedStreamThrowsStreamError()
+		{
+			NetBuffer buf = new NetBuffer();
+			Serializer.Save(new NetOutStream(buf), 0, typeof(string), "hello");
+			buf.length -= 1;
+			Assert.Throws<ExceptionStreamError>(() => Serializer.Load<string>(new NetInStream(buf), 0));
+		}
+
+		[Fact]
+		public void SkipsUnknownField()
+		{
+			NetBuffer buf = new NetBuffer();
+			NetOutStream os = new NetOutStream(buf);
+			Serializer.Save(os, 1, typeof(List<string>), new List<string> { "a", "b" });
+			Serializer.Save(os, 0, typeof(string), "answer");
+
+			Call call = new Call();
+			call.Incoming(buf);
+			Assert.Equal("answer", call.Get<string>(0));
+		}
+	}
+}
