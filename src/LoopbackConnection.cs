@@ -15,7 +15,7 @@ namespace jalberio
 		
 		#region void Send(NetPacket)
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Send(NetPacket req)
+		public override void Send(NetPacket req)
 		{
 		}
 		#endregion
@@ -23,28 +23,30 @@ namespace jalberio
 		
 		#region void Send(Request)
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Send(Request req)
+		public override void Send(Request req)
 		{
+			HandleRequest(req);
 		}
 		#endregion
 
 		#region void Send(Response)
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Send(Response res)
+		public override void Send(Response res)
 		{
+			HandleResponse(res);
 		}
 		#endregion
 
 		#region void Close()
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Close()
+		public override void Close()
 		{
 		}
 		#endregion
 
 		#region string GetRemoteAddr()
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public string GetRemoteAddr()
+		public override string GetRemoteAddr()
 		{
             return "localhost";
 		}
@@ -52,7 +54,7 @@ namespace jalberio
 
 		#region bool IsEstablished()
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public bool IsEstablished()
+		public override bool IsEstablished()
 		{
 			return true;
 		}
@@ -60,7 +62,7 @@ namespace jalberio
 
 		#region ConnectionType GetConnectionType()
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public ConnectionType GetConnectionType()
+		public override ConnectionType GetConnectionType()
 		{
 			return ConnectionType.CT_loopback;
 		}

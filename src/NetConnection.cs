@@ -43,19 +43,19 @@ namespace jalberio
         #region connection implementation
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool IsEstablished()
+        public virtual bool IsEstablished()
         {
             return handshake_completed;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public ConnectionType GetConnectionType()
+        public virtual ConnectionType GetConnectionType()
         {
             return ConnectionType.CT_outgoing;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public string GetRemoteAddr()
+        public virtual string GetRemoteAddr()
         {
             return remoteAddr;
         }
@@ -89,13 +89,13 @@ namespace jalberio
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Send(NetPacket p)
+        public virtual void Send(NetPacket p)
         {
             RawSend(p);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Send(Request req)
+        public virtual void Send(Request req)
         {
             NetPacket p = new NetPacket();
             p.msgId = 12345;
@@ -117,7 +117,7 @@ namespace jalberio
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Send(Response res)
+        public virtual void Send(Response res)
         {
             NetPacket p = new NetPacket();
             p.msgId = 54321;
@@ -144,7 +144,7 @@ namespace jalberio
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Close()
+        public virtual void Close()
         {
             try
             {

@@ -220,6 +220,7 @@ namespace jalberio {
 		request.header.call_id=call.Id();
 		request.header.SetSession(GetSessionId());
 		request.header.service_type=call._service_type;
+		request.session=this;
 		call.Outgoing(request.buff);
 		_conn.Send(request);
 	}

@@ -28,6 +28,7 @@ namespace jalberio
 			response.header.call_id = req.header.call_id;
 			response.header.session = req.header.session;
 			response.header.result = 0;
+			response.session = req.session;
 
 			ObjectProxy.SetCurrentConn(req.conn);
 			ObjectProxy.SetCurrentSessionId(req.header.GetSession());
