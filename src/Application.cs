@@ -42,6 +42,7 @@ namespace jalberio
 											catch(Exception ex)
 											{ LogSystem<SystemLog>.Error("handle command failed! {0}",ex ); }
 									});
+									if(cmd == null) break;
 
 								}
 								catch(Exception e)
@@ -60,6 +61,7 @@ namespace jalberio
 								Init();
 								
 								cmd_thread_ = new Thread(this.RunCommand);
+								cmd_thread_.IsBackground = true;
 								cmd_thread_.Start();
 						}
 						catch( runtime_exception e )

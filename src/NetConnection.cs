@@ -742,7 +742,7 @@ namespace jalberio
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void RegisterSession(SessionImp session)
+        protected void RegisterSession(SessionImp session)
         {
             if (!session_idTable.ContainsKey(session.GetSessionId()))
                 session_idTable.Add(session.GetSessionId(), session);

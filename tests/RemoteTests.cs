@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using jalberio.example;
+using Xunit;
+
+namespace jalberio.tests
+{
+	// 每个测试在空闲端口上启动替身服务器，本进程作为客户端
+	public class RemoteTests : IDisposable
+	{
+		static bool client_ready_;
+		Process server_;
+		Addr addr_;
+		BlockingCollection<string> printed_ = new BlockingCollection<string>();
+
+		public RemoteTests()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			addr_ = new Addr("127.0.0.1", (ushort)((IPEndPoint)free.LocalEndpoint).Port);
+			free.Stop();
+
+			ProcessStartInfo info = new ProcessStartInfo("dotnet", "Server.dll " + addr_.port);
+			info.WorkingDirectory = AppContext.BaseDirectory;
+			info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
+			server_ = Process.Start(info);
+			ManualResetEventSlim listening = new ManualResetEventSlim();
+			server_.ErrorDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("listening")) listening.Set(); };
+			server_.OutputDataReceived += (s, e) => { if (e.Data != null) printed_.Add(e.Data); };
+			server_.BeginErrorReadLine();
+			server_.BeginOutputReadLine();
+			Assert.True(listening.Wait(20000));
+
+			System.Instance.Init("test", false, EndportType.EndportCoroutine);
+			if (!client_ready_)
+			{
+				client_ready_ = true;
+				System.Instance.RegisterProxyFactory("Echo", new EchoProxyFactory());
+				new EchoServlet(true, 2, "client");
+			}
+		}
+
+		public void Dispose()
+		{
+			server_.Kill(true);
+			server_.WaitForExit();
+		}
+
+		// 推动客户端直到有结果
+		static object Pump(Func<object> result)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while (result() == null && watch.ElapsedMilliseconds < 10000)
+			{
+				System.Instance.Update();
+				Thread.Sleep(5);
+			}
+			return result();
+		}
+
+		object Say(EchoProxy proxy, string text)
+		{
+			object answer = null;
+			proxy.Say(text, a => answer = a, e => answer = e);
+			return Pump(() => answer);
+		}
+
+		EchoProxy Proxy(long id)
+		{
+			return (EchoProxy)System.Instance.CreateProxy("Echo", id, new List<Addr> { addr_ });
+		}
+
+		[Fact]
+		public void RemoteCallAnswers()
+		{
+			Assert.Equal("server: hello", Say(Proxy(1), "hello"));
+		}
+
+		[Fact]
+		public void NothingListeningIsConnectionRefuse()
+		{
+			addr_.port = (ushort)(addr_.port == ushort.MaxValue ? 1 : addr_.port + 1);
+			Assert.IsType<ExceptionConnectionRefuse>(Say(Proxy(1), "hello"));
+		}
+	}
+}
