@@ -3,11 +3,30 @@ using System.Collections.Generic;
 
 namespace jalberio.example
 {
+		// 会话关闭或销毁时告诉用户
+		public class ClientSessionServlet : SessionServlet
+		{
+				public ClientSessionServlet() : base(false, 0)
+				{}
+
+				public override void OnClosed()
+				{
+						Console.WriteLine("closed");
+				}
+
+				public override void Destroy()
+				{
+						Console.WriteLine("destroyed");
+				}
+		} // endof class ClientSessionServlet
+
 		public class Program : Application
 		{
 				List<Addr>		addrs_ = new List<Addr>();
 
 				Dictionary<long,EchoProxy>	proxies_ = new Dictionary<long, EchoProxy>();
+
+				Dictionary<Session,SessionServlet>	servlets_ = new Dictionary<Session, SessionServlet>();
 
 				bool			stopped_ = false;
 
@@ -39,13 +58,14 @@ namespace jalberio.example
 						}
 						else if(words[0] == "ping")
 						{
-								Remote(1).Ping(() => Console.WriteLine("pong"), Show);
+								EchoProxy proxy = Remote(1);
+								proxy.Ping(() => Answered(proxy, "pong"), Show);
 						}
 						else if(words[0] == "say")
 						{
 								string[] args = rest.Split(' ', 2);
 								EchoProxy proxy = Remote(long.Parse(args[0]));
-								proxy.Say(args.Length > 1 ? args[1] : "", Console.WriteLine, Show);
+								proxy.Say(args.Length > 1 ? args[1] : "", answer => Answered(proxy, answer), Show);
 						}
 						else if(words[0] == "local")
 						{
@@ -64,6 +84,19 @@ namespace jalberio.example
 								proxies_[id] = (EchoProxy)System.Instance.CreateProxy("Echo", id, addrs_);
 						}
 						return proxies_[id];
+				}
+
+				// 答复所在的会话还没有绑定SessionServlet时绑定一个
+				void Answered(EchoProxy proxy, string answer)
+				{
+						Console.WriteLine(answer);
+						Session session = proxy.GetSession();
+						SessionServlet servlet;
+						if(!servlets_.TryGetValue(session, out servlet) || servlet.GetSession() != session)
+						{
+								servlets_[session] = new ClientSessionServlet();
+								System.Instance.GetEndport().BindSession(session, servlets_[session]);
+						}
 				}
 
 				static void Show(runtime_exception e)

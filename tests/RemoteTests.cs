@@ -10,6 +10,14 @@ using Xunit;
 
 namespace jalberio.tests
 {
+	public class WatchServlet : SessionServlet
+	{
+		public string seen;
+		public WatchServlet() : base(false, 0) { }
+		public override void OnClosed() { seen = "closed"; }
+		public override void Destroy() { seen = "destroyed"; }
+	}
+
 	// 每个测试在空闲端口上启动替身服务器，本进程作为客户端
 	public class RemoteTests : IDisposable
 	{
@@ -79,6 +87,60 @@ namespace jalberio.tests
 		public void RemoteCallAnswers()
 		{
 			Assert.Equal("server: hello", Say(Proxy(1), "hello"));
+		}
+
+		// 服务器打印的下一行
+		string Printed()
+		{
+			string line = null;
+			Pump(() => line ?? (printed_.TryTake(out line) ? line : null));
+			return line;
+		}
+
+		// 建好会话，交给服务器一条命令，等客户端的SessionServlet看到结果
+		string Dropped(EchoProxy proxy, params string[] commands)
+		{
+			Assert.Equal("server: hello", Say(proxy, "hello"));
+			string id = Printed().Split(' ')[1];
+			WatchServlet watch = new WatchServlet();
+			System.Instance.GetEndport().BindSession(proxy.GetSession(), watch);
+			foreach (string command in commands)
+				server_.StandardInput.WriteLine(command.Replace("ID", id));
+			Pump(() => watch.seen);
+			return watch.seen;
+		}
+
+		[Fact]
+		public void ServerCallsClientObject()
+		{
+			Assert.Equal("server: hello", Say(Proxy(1), "hello"));
+			server_.StandardInput.WriteLine("call " + Printed().Split(' ')[1] + " 2 hi");
+			Assert.Equal("client: hi", Printed());
+		}
+
+		[Fact]
+		public void KeptSessionIsRebuiltOnNewConnection()
+		{
+			EchoProxy proxy = Proxy(1);
+			Assert.Equal("closed", Dropped(proxy, "attr ID 0", "drop ID"));
+			SessionImp session = (SessionImp)proxy.GetSession();
+			int id = session.GetSessionId();
+			NetConnection old_conn = session.GetConnection();
+
+			Assert.Equal("server: again", Say(proxy, "again"));
+			Assert.Same(session, proxy.GetSession());
+			Assert.Equal(id, session.GetSessionId());
+			Assert.NotSame(old_conn, session.GetConnection());
+			Assert.Equal(0, printed_.Count);
+		}
+
+		[Fact]
+		public void DroppedSessionIsDestroyedAndCreatedAnew()
+		{
+			EchoProxy proxy = Proxy(1);
+			Assert.Equal("destroyed", Dropped(proxy, "drop ID"));
+			Assert.Equal("server: again", Say(proxy, "again"));
+			Assert.StartsWith("session ", Printed());
 		}
 
 		[Fact]

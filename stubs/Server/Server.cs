@@ -52,12 +52,60 @@ namespace jalberio.server
 						return ++last_session_id_;
 				}
 
+				// call SESSION OBJECT TEXT | attr SESSION 0|1 | drop SESSION | close SESSION | quit
 				public override void HandleCommand(string cmd)
 				{
-						if((cmd == null || cmd.Trim() == "quit") && !stopped_)
+						string[] words = (cmd == null ? "quit" : cmd.Trim()).Split(' ', 3);
+						if(words[0] == "quit")
 						{
+								if(!stopped_)
+										Stop();
 								stopped_ = true;
-								Stop();
+								return;
+						}
+						if(words.Length < 2)
+						{
+								Console.WriteLine("commands: call SESSION OBJECT TEXT | attr SESSION 0|1 | drop SESSION | close SESSION | quit");
+								return;
+						}
+
+						int session_id = int.Parse(words[1]);
+						SessionImp session = System.Instance.GetSessionManager().GetIncomingSession(session_id);
+						if(session == null || session.GetConnection() == null)
+						{
+								Console.WriteLine("no connected session " + session_id);
+								return;
+						}
+
+						NetPacket p = new NetPacket();
+						NetOutStream os = new NetOutStream(p.bodyBuffer);
+						if(words[0] == "call")
+						{
+								string[] args = words[2].Split(' ', 2);
+								EchoProxy proxy = (EchoProxy)System.Instance.CreateFixedProxy(long.Parse(args[0]), "Echo", session);
+								proxy.Say(args.Length > 1 ? args[1] : "", Console.WriteLine,
+										e => Console.WriteLine(e.GetType().Name + ":" + Serializer.ToJson(e.GetType(), e)));
+						}
+						else if(words[0] == "attr")
+						{
+								bool destroy_on_closed = words[2] != "0";
+								session.SetDestroyOnClosed(destroy_on_closed);
+								p.msgId = Protocal.MSG_ID_SET_SESSION_ATTRIBUTE;
+								os.Write(session_id);
+								os.Write((int)InternalMsgConst.SET_SESSION_DESTROY_ON_CLOSED);
+								os.Write(destroy_on_closed);
+								session.GetConnection().Send(p);
+						}
+						else if(words[0] == "drop")
+						{
+								p.msgId = Protocal.MSG_ID_CONNECTION_CLOSED;
+								os.Write(session_id);
+								session.GetConnection().Send(p);
+								session.InvokeDestroy(true);
+						}
+						else if(words[0] == "close")
+						{
+								session.Close();
 						}
 				}
 

@@ -177,6 +177,7 @@ namespace jalberio.server
 								session.SetRemoteAddr(remoteAddr);
 								System.Instance.GetSessionManager().AddSession(session);
 								RegisterSession(session);
+								Console.WriteLine("session " + session_id);
 
 								answer.msgId = Protocal.MSG_ID_CREATE_TUNNEL_RET;
 								os.Write(0);
