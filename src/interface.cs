@@ -4,6 +4,7 @@ namespace jalberio
 {
 	public class Call
 	{
+		
 		public enum ResponseCode
 		{
 			RESPONSE_OK = 1,
