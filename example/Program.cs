@@ -28,8 +28,6 @@ namespace jalberio.example
 
 				Dictionary<Session,SessionServlet>	servlets_ = new Dictionary<Session, SessionServlet>();
 
-				bool			stopped_ = false;
-
 				public Program(string addrs) : base("example", false)
 				{
 						foreach(string addr in addrs.Split(','))
@@ -52,9 +50,7 @@ namespace jalberio.example
 						string rest = words.Length > 1 ? words[1] : "";
 						if(words[0] == "quit")
 						{
-								if(!stopped_)
-										Stop();
-								stopped_ = true;
+								Stop();
 						}
 						else if(words[0] == "ping")
 						{

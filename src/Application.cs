@@ -93,6 +93,7 @@ namespace jalberio
 				
 				public void Stop()
 				{
+						if(quit_) return;
 						LogSystem<SystemLog>.Info("stop!" );
 						quit_ = true;
 						try

@@ -21,6 +21,11 @@ namespace jalberio
 						return new List<SessionImp>(all);
 				}
 
+				List<SessionImp> SessionsOf(INetConnection conn)
+				{
+						return Sessions().FindAll(session => session.GetConnection() == conn);
+				}
+
 				public void AddSession(SessionImp session)
 				{
 						if(session.GetEndpointType() == SessionEndpointType.SEPT_incoming)
@@ -72,23 +77,17 @@ namespace jalberio
 
 				public void InvokeSessionDestroy(NetConnection conn, bool connectionClosed)
 				{
-						foreach(SessionImp session in Sessions())
+						foreach(SessionImp session in SessionsOf(conn))
 						{
-								if(session.GetConnection() == conn)
-								{
-										session.InvokeDestroy(connectionClosed);
-								}
+								session.InvokeDestroy(connectionClosed);
 						}
 				}
 
 				public void UnbindConnection(INetConnection conn)
 				{
-						foreach(SessionImp session in Sessions())
+						foreach(SessionImp session in SessionsOf(conn))
 						{
-								if(session.GetConnection() == conn)
-								{
-										session.SetConnection(null);
-								}
+								session.SetConnection(null);
 						}
 				}
 

@@ -18,8 +18,6 @@ namespace jalberio.server
 
 				int					last_session_id_ = 0;
 
-				bool				stopped_ = false;
-
 				public Server(ushort port) : base("server", false)
 				{
 						addr_ = new Addr("127.0.0.1", port);
@@ -58,9 +56,7 @@ namespace jalberio.server
 						string[] words = (cmd == null ? "quit" : cmd.Trim()).Split(' ', 3);
 						if(words[0] == "quit")
 						{
-								if(!stopped_)
-										Stop();
-								stopped_ = true;
+								Stop();
 								return;
 						}
 						if(words.Length < 2)

@@ -31,11 +31,6 @@ namespace jalberio.server
 						return ConnectionType.CT_incoming;
 				}
 
-				public override string GetRemoteAddr()
-				{
-						return remoteAddr;
-				}
-
 				public override void Close()
 				{
 						socket_.Close();
