@@ -1074,7 +1074,7 @@ public class Serializer
         while (e.MoveNext())
         {
             SimpleJSON.JSONNode node = (SimpleJSON.JSONNode)e.Current;
-            jl.Add(node.ToString());
+            jl.Add(node.GetType() == typeof(SimpleJSON.JSONData) ? (string)node : node.ToString());
         }
         return true;
     }

@@ -49,6 +49,12 @@ namespace jalberio.tests
 		public double ratio;
 		[ProtoMember(7)]
 		public Base inner = new Base();
+		[ProtoMember(8)]
+		public Dictionary<int, string> names = new Dictionary<int, string>();
+		[ProtoMember(9)]
+		public List<string> words = new List<string>();
+		[ProtoMember(10)]
+		public List<char> letters = new List<char>();
 	}
 
 	public class SerializerTests
@@ -95,6 +101,10 @@ namespace jalberio.tests
 			s.flag = true;
 			s.ratio = 0.25;
 			s.inner.id = 42;
+			s.names[-3] = "x";
+			s.names[2] = "two";
+			s.words.AddRange(new[] { "x", "y z" });
+			s.letters.AddRange(new[] { 'q', '中' });
 
 			object o = null;
 			Serializer.FromJson(Serializer.ToJson(typeof(JsonSample), s), typeof(JsonSample), ref o);
@@ -108,6 +118,9 @@ namespace jalberio.tests
 			Assert.True(back.flag);
 			Assert.Equal(0.25, back.ratio);
 			Assert.Equal(42, back.inner.id);
+			Assert.Equal(s.names, back.names);
+			Assert.Equal(s.words, back.words);
+			Assert.Equal(s.letters, back.letters);
 		}
 
 		[Fact]
