@@ -28,10 +28,7 @@ namespace jalberio.tests
 
 		public RemoteTests()
 		{
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			addr_ = new Addr("127.0.0.1", (ushort)((IPEndPoint)free.LocalEndpoint).Port);
-			free.Stop();
+			addr_ = FreeAddr();
 
 			ProcessStartInfo info = new ProcessStartInfo("dotnet", "Server.dll " + addr_.port);
 			info.WorkingDirectory = AppContext.BaseDirectory;
@@ -53,6 +50,16 @@ namespace jalberio.tests
 			}
 		}
 
+		// 一个此刻没有人监听的地址
+		static Addr FreeAddr()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			Addr addr = new Addr("127.0.0.1", (ushort)((IPEndPoint)free.LocalEndpoint).Port);
+			free.Stop();
+			return addr;
+		}
+
 		public void Dispose()
 		{
 			server_.Kill(true);
@@ -60,10 +67,10 @@ namespace jalberio.tests
 		}
 
 		// 推动客户端直到有结果
-		static object Pump(Func<object> result)
+		static object Pump(Func<object> result, long wait = 10000)
 		{
 			Stopwatch watch = Stopwatch.StartNew();
-			while (result() == null && watch.ElapsedMilliseconds < 10000)
+			while (result() == null && watch.ElapsedMilliseconds < wait)
 			{
 				System.Instance.Update();
 				Thread.Sleep(5);
@@ -71,11 +78,11 @@ namespace jalberio.tests
 			return result();
 		}
 
-		object Say(EchoProxy proxy, string text)
+		object Say(EchoProxy proxy, string text, long wait = 10000)
 		{
 			object answer = null;
 			proxy.Say(text, a => answer = a, e => answer = e);
-			return Pump(() => answer);
+			return Pump(() => answer, wait);
 		}
 
 		EchoProxy Proxy(long id)
@@ -146,8 +153,62 @@ namespace jalberio.tests
 		[Fact]
 		public void NothingListeningIsConnectionRefuse()
 		{
-			addr_.port = (ushort)(addr_.port == ushort.MaxValue ? 1 : addr_.port + 1);
+			addr_ = FreeAddr();
 			Assert.IsType<ExceptionConnectionRefuse>(Say(Proxy(1), "hello"));
+		}
+
+		[Fact]
+		public void FailsOverToTheAddressThatListens()
+		{
+			List<Addr> addrs = new List<Addr> { FreeAddr(), addr_ };
+			for (int i = 0; i < 8; ++i)
+				Assert.Equal("server: " + i, Say((EchoProxy)System.Instance.CreateProxy("Echo", 1, addrs), i.ToString()));
+		}
+
+		[Fact]
+		public void RoutedProxyFailsOverToTheNextRouter()
+		{
+			System.Instance.SetUseRouter(true);
+			System.Instance.SetRouterAddrs(new List<Addr> { FreeAddr(), addr_ });
+			try
+			{
+				EchoProxy proxy = (EchoProxy)System.Instance.CreateProxy("Echo", 1, null);
+				Assert.Equal(ObjectProxy.ProxyType.PROXY_ROUTED, proxy.GetProxyType());
+				Assert.Equal("server: routed", Say(proxy, "routed"));
+			}
+			finally
+			{
+				System.Instance.SetUseRouter(false);
+				System.Instance.SetRouterAddrs(new List<Addr>());
+			}
+		}
+
+		// 应答里读出的代理沿用应答所在的会话
+		[Fact]
+		public void ProxyReadFromAnAnswerSharesItsSession()
+		{
+			EchoProxy proxy = Proxy(1);
+			EchoProxy loaded = null;
+			proxy.Say("hello", a =>
+			{
+				NetBuffer buf = new NetBuffer();
+				Serializer.Save(new NetOutStream(buf), 0, typeof(EchoProxy), new EchoProxy(1));
+				loaded = Serializer.Load<EchoProxy>(new NetInStream(buf), 0);
+			}, null);
+			Pump(() => loaded);
+			Assert.Equal("server: back", Say(loaded, "back"));
+			Assert.Same(proxy.GetSession(), loaded.GetSession());
+		}
+
+		[Fact]
+		public void ServerThatNeverAnswersIsConnectionRefuse()
+		{
+			TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+			silent.Start();
+			silent.AcceptTcpClientAsync();
+			addr_ = new Addr("127.0.0.1", (ushort)((IPEndPoint)silent.LocalEndpoint).Port);
+			Assert.IsType<ExceptionConnectionRefuse>(Say(Proxy(1), "hello", 20000));
+			silent.Stop();
 		}
 	}
 }
