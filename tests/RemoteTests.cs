@@ -30,15 +30,9 @@ namespace jalberio.tests
 		{
 			addr_ = FreeAddr();
 
-			ProcessStartInfo info = new ProcessStartInfo("dotnet", "Server.dll " + addr_.port);
-			info.WorkingDirectory = AppContext.BaseDirectory;
-			info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
-			server_ = Process.Start(info);
 			ManualResetEventSlim listening = new ManualResetEventSlim();
-			server_.ErrorDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("listening")) listening.Set(); };
-			server_.OutputDataReceived += (s, e) => { if (e.Data != null) printed_.Add(e.Data); };
-			server_.BeginErrorReadLine();
-			server_.BeginOutputReadLine();
+			server_ = Launch("Server.dll " + addr_.port, (s, e) => { if (e.Data != null) printed_.Add(e.Data); },
+				(s, e) => { if (e.Data != null && e.Data.Contains("listening")) listening.Set(); });
 			Assert.True(listening.Wait(20000));
 
 			System.Instance.Init("test", false, EndportType.EndportCoroutine);
@@ -48,6 +42,20 @@ namespace jalberio.tests
 				System.Instance.RegisterProxyFactory("Echo", new EchoProxyFactory());
 				new EchoServlet(true, 2, "client");
 			}
+		}
+
+		// 在测试目录里用dotnet启动一个程序，逐行读它的标准输出和标准错误
+		static Process Launch(string args, DataReceivedEventHandler printed, DataReceivedEventHandler logged)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("dotnet", args);
+			info.WorkingDirectory = AppContext.BaseDirectory;
+			info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
+			Process process = Process.Start(info);
+			process.OutputDataReceived += printed;
+			process.ErrorDataReceived += logged;
+			process.BeginOutputReadLine();
+			process.BeginErrorReadLine();
+			return process;
 		}
 
 		// 一个此刻没有人监听的地址
@@ -198,6 +206,33 @@ namespace jalberio.tests
 			Pump(() => loaded);
 			Assert.Equal("server: back", Say(loaded, "back"));
 			Assert.Same(proxy.GetSession(), loaded.GetSession());
+		}
+
+		// 示例程序在自己的进程里：Start、命令线程、Run、HandleCommand和Stop
+		[Fact]
+		public void ExampleAnswersPingAndStopsOnQuit()
+		{
+			BlockingCollection<string> printed = new BlockingCollection<string>();
+			BlockingCollection<string> logged = new BlockingCollection<string>();
+			Process example = Launch("example.dll " + addr_, (s, e) => { if (e.Data != null) printed.Add(e.Data); },
+				(s, e) => { if (e.Data != null) logged.Add(e.Data); });
+			try
+			{
+				string line;
+				example.StandardInput.WriteLine("ping");
+				Assert.True(printed.TryTake(out line, 10000));
+				Assert.Equal("pong", line);
+				example.StandardInput.WriteLine("quit");
+				Assert.True(example.WaitForExit(5000));
+				example.WaitForExit();
+				Assert.Equal(0, example.ExitCode);
+				Assert.Contains("[Info]:stop!", logged);
+			}
+			finally
+			{
+				if (!example.HasExited)
+					example.Kill(true);
+			}
 		}
 
 		[Fact]
