@@ -48,6 +48,7 @@ namespace jalberio.example
 				{
 						string[] words = (cmd == null ? "quit" : cmd.Trim()).Split(' ', 2);
 						string rest = words.Length > 1 ? words[1] : "";
+						long id;
 						if(words[0] == "quit")
 						{
 								Stop();
@@ -57,10 +58,10 @@ namespace jalberio.example
 								EchoProxy proxy = Remote(1);
 								proxy.Ping(() => Answered(proxy, "pong"), Show);
 						}
-						else if(words[0] == "say")
+						else if(words[0] == "say" && long.TryParse(rest.Split(' ')[0], out id))
 						{
 								string[] args = rest.Split(' ', 2);
-								EchoProxy proxy = Remote(long.Parse(args[0]));
+								EchoProxy proxy = Remote(id);
 								proxy.Say(args.Length > 1 ? args[1] : "", answer => Answered(proxy, answer), Show);
 						}
 						else if(words[0] == "local")
@@ -103,8 +104,8 @@ namespace jalberio.example
 				public static void Main(string[] args)
 				{
 						Program app = new Program(args.Length > 0 ? args[0] : "127.0.0.1:9000");
-						app.Start();
-						app.Run();
+						if(app.Start())
+								app.Run();
 				}
 		} // endof class Program
 } // endof namespace

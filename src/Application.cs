@@ -67,10 +67,12 @@ namespace jalberio
 						catch( runtime_exception e )
 						{
 								LogSystem<SystemLog>.Error("start failed! "+ e.GetType().Name+":"+ Serializer.ToJson(e.GetType(),e) );
+								return false;
 						}
 						catch(Exception ex)
 						{
 								LogSystem<SystemLog>.Error("start failed! {0}", ex );
+								return false;
 						}		
 						return true;
 				}

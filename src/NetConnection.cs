@@ -260,6 +260,8 @@ namespace jalberio
             try
             {
                 int read = socket.EndReceive(res);
+                if (read == 0)
+                    throw new SocketException(10054);
 
                 NetPacket pkt = res.AsyncState as NetPacket;
                 pkt.bodyBuffer.length += read;
@@ -626,7 +628,7 @@ namespace jalberio
 
                 if (this.sended < 16)
                 {
-                    socket.BeginSend(packet.headBuffer.buffer, packet.headBuffer.length, 16 - this.sended, SocketFlags.None, OnSendHeadCompleted, packet);
+                    socket.BeginSend(packet.headBuffer.buffer, this.sended, 16 - this.sended, SocketFlags.None, OnSendHeadCompleted, packet);
                 }
                 else
                 {
@@ -652,7 +654,7 @@ namespace jalberio
 
                 if (this.sended < packet.payloadLength)
                 {
-                    socket.BeginSend(packet.bodyBuffer.buffer, packet.bodyBuffer.length, packet.payloadLength - this.sended,
+                    socket.BeginSend(packet.bodyBuffer.buffer, this.sended, packet.payloadLength - this.sended,
                             SocketFlags.None, OnSendBodyCompleted, packet);
                 }
                 else

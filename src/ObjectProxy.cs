@@ -268,6 +268,7 @@ namespace jalberio
 						}
 						catch (runtime_exception e)
 						{
+							call.Exception(new InternerErrorException());
 							LogSystem<SystemLog>.Error("read exception failed! " + e.GetType().Name + ":" + Serializer.ToJson(e.GetType(), e));
 						}
 					}

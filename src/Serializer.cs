@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 
 namespace jalberio
@@ -82,6 +83,7 @@ public class Serializer
             return DataType.DataType_Container1;
         if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>))
             return DataType.DataType_Container2;
+        if (typeof(IPair).IsAssignableFrom(type) && !typeof(ProtoBuffer).IsAssignableFrom(type)) return DataType.DataType_Pair;
         return DataType.DataType_ProtoBuffer;
     }
 
@@ -495,7 +497,7 @@ public class Serializer
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Save<T>(NetOutStream s, int index, T data)
     {
-        Save(s, index, data.GetType(), data);
+        Save(s, index, data == null ? typeof(T) : data.GetType(), data);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -800,11 +802,11 @@ public class Serializer
         }
         if (type == typeof(float))
         {
-            return (o != null) ? o.ToString() : "0";
+            return (o != null) ? ((float)o).ToString(CultureInfo.InvariantCulture) : "0";
         }
         if (type == typeof(double))
         {
-            return (o != null) ? o.ToString() : "0";
+            return (o != null) ? ((double)o).ToString(CultureInfo.InvariantCulture) : "0";
         }
         if (type == typeof(string))
         {
@@ -950,12 +952,12 @@ public class Serializer
         }
         if (type == typeof(float))
         {
-            o = float.Parse(UnquotString(str));
+            o = float.Parse(UnquotString(str), CultureInfo.InvariantCulture);
             return true;
         }
         if (type == typeof(double))
         {
-            o = double.Parse(UnquotString(str));
+            o = double.Parse(UnquotString(str), CultureInfo.InvariantCulture);
             return true;
         }
         if (type == typeof(string))

@@ -153,6 +153,8 @@ namespace jalberio {
 		ResetSeq();
 		_establishing=false;
 		_rebuilding=false;
+		foreach(var waiting in new Dictionary<long,SessionImp>(_waiting_build_session))
+			if(waiting.Value==this) _waiting_build_session.Remove(waiting.Key);
 		if(_destroy_on_closed||(!connectionClosed))
 		{
 			if(_session_endpoint_type==SessionEndpointType.SEPT_incoming)
@@ -407,6 +409,7 @@ namespace jalberio {
 			_waiting_build_session.Add(proxy.identity(),this);//waiting表
 			if (_sessionid == 0)
 			{
+				_establishing = true;
 				SendSessionReq(proxy);
 			}
 			else

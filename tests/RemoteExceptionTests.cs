@@ -45,6 +45,7 @@ namespace jalberio.tests
 			runtime_exception caught = Answer(0xFFFF0002, (int)Call.ResponseCode.RESPONSE_EXCEPTION, 12345, e);
 
 			Assert.IsType<InternerErrorException>(caught);
+			Assert.IsType<InternerErrorException>(Answer(0xFFFF0003, (int)Call.ResponseCode.RESPONSE_ERROR, 12345, e));
 		}
 	}
 }

@@ -18,6 +18,13 @@ namespace jalberio.tests
 		public override void Destroy() { seen = "destroyed"; }
 	}
 
+	// Init里绑定已被占用的对象id
+	public class TwiceBoundApp : Application
+	{
+		public TwiceBoundApp() : base("test", false) { }
+		public override void Init() { new EchoServlet(true, 2, "again"); }
+	}
+
 	// 每个测试在空闲端口上启动替身服务器，本进程作为客户端
 	public class RemoteTests : IDisposable
 	{
@@ -123,6 +130,20 @@ namespace jalberio.tests
 				server_.StandardInput.WriteLine(command.Replace("ID", id));
 			Pump(() => watch.seen);
 			return watch.seen;
+		}
+
+		// 握手完成、会话还没建好时的第二个调用等会话建好再发
+		[Fact]
+		public void CallWhileTheSessionIsBuiltWaitsForIt()
+		{
+			EchoProxy proxy = Proxy(1);
+			object first = null;
+			proxy.Say("first", a => first = a, e => first = e);
+			SessionImp session = (SessionImp)proxy.GetSession();
+			Pump(() => session.GetConnection().IsEstablished() ? "" : null);
+			Assert.Equal(0, session.GetSessionId());
+			Assert.Equal("server: second", Say(proxy, "second"));
+			Assert.Equal("server: first", first);
 		}
 
 		[Fact]
@@ -236,6 +257,12 @@ namespace jalberio.tests
 		}
 
 		[Fact]
+		public void StartReportsAFailedInit()
+		{
+			Assert.False(new TwiceBoundApp().Start());
+		}
+
+		[Fact]
 		public void ServerThatNeverAnswersIsConnectionRefuse()
 		{
 			TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
@@ -244,6 +271,27 @@ namespace jalberio.tests
 			addr_ = new Addr("127.0.0.1", (ushort)((IPEndPoint)silent.LocalEndpoint).Port);
 			Assert.IsType<ExceptionConnectionRefuse>(Say(Proxy(1), "hello", 20000));
 			silent.Stop();
+		}
+
+		// 服务器发完包头和半个包体就断开
+		[Fact]
+		public void PeerClosingInsideAPacketIsConnectionRefuse()
+		{
+			TcpListener half = new TcpListener(IPAddress.Loopback, 0);
+			half.Start();
+			half.AcceptSocketAsync().ContinueWith(accepted =>
+			{
+				NetPacket p = new NetPacket();
+				p.msgId = Protocal.MSG_ID_HANDSHAKE_REQUEST;
+				new NetOutStream(p.bodyBuffer).Write("challenge");
+				p.encode(0);
+				accepted.Result.Send(p.headBuffer.buffer, 16, SocketFlags.None);
+				accepted.Result.Send(p.bodyBuffer.buffer, 2, SocketFlags.None);
+				accepted.Result.Close();
+			});
+			addr_ = new Addr("127.0.0.1", (ushort)((IPEndPoint)half.LocalEndpoint).Port);
+			Assert.IsType<ExceptionConnectionRefuse>(Say(Proxy(1), "hello", 5000));
+			half.Stop();
 		}
 	}
 }

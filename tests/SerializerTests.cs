@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Xunit;
 
 namespace jalberio.tests
@@ -9,6 +11,14 @@ namespace jalberio.tests
 	{
 		[ProtoMember(1)]
 		public int id;
+	}
+
+	public class NamedCount : IPair
+	{
+		public object key { get; set; }
+		public object value { get; set; }
+		public Type keyType { get { return typeof(string); } }
+		public Type valueType { get { return typeof(int); } }
 	}
 
 	public class Sample : Base
@@ -31,6 +41,10 @@ namespace jalberio.tests
 		public Dictionary<string, string> json = new Dictionary<string, string>();
 		[ProtoMember(9)]
 		public Base missing;
+		[ProtoMember(10)]
+		public List<NamedCount> counts = new List<NamedCount>();
+		[ProtoMember(11)]
+		public Dictionary<int, NamedCount> countsById = new Dictionary<int, NamedCount>();
 	}
 
 	public class JsonSample : Base
@@ -55,6 +69,8 @@ namespace jalberio.tests
 		public List<string> words = new List<string>();
 		[ProtoMember(10)]
 		public List<char> letters = new List<char>();
+		[ProtoMember(11)]
+		public float share;
 	}
 
 	public class SerializerTests
@@ -72,6 +88,8 @@ namespace jalberio.tests
 			s.raw = new NetBuffer(new byte[] { 1, 2, 3 });
 			s.packed.AddRange(new[] { 300, -1 });
 			s.json["k"] = "v \"q\"";
+			s.counts.Add(new NamedCount { key = "a", value = 4 });
+			s.countsById[5] = new NamedCount { key = "b", value = -6 };
 
 			NetBuffer buf = new NetBuffer();
 			Serializer.Save(new NetOutStream(buf), 0, typeof(Sample), s);
@@ -87,6 +105,25 @@ namespace jalberio.tests
 			Assert.Equal(s.packed, back.packed);
 			Assert.Equal(s.json, back.json);
 			Assert.Null(back.missing);
+			Assert.Equal("a", back.counts[0].key);
+			Assert.Equal(4, back.counts[0].value);
+			Assert.Equal("b", back.countsById[5].key);
+			Assert.Equal(-6, back.countsById[5].value);
+		}
+
+		[Fact]
+		public void GenericSaveOfNullsLoadsEmpty()
+		{
+			NetBuffer buf = new NetBuffer();
+			NetOutStream os = new NetOutStream(buf);
+			Serializer.Save<string>(os, 0, null);
+			Serializer.Save<List<int>>(os, 1, null);
+			Serializer.Save<Base>(os, 2, null);
+
+			NetInStream ins = new NetInStream(buf);
+			Assert.Equal("", Serializer.Load<string>(ins, 0));
+			Assert.Empty(Serializer.Load<List<int>>(ins, 1));
+			Assert.Null(Serializer.Load<Base>(ins, 2));
 		}
 
 		[Fact]
@@ -105,9 +142,23 @@ namespace jalberio.tests
 			s.names[2] = "two";
 			s.words.AddRange(new[] { "x", "y z" });
 			s.letters.AddRange(new[] { 'q', '中' });
+			s.share = 1.5f;
 
+			// 小数点写作逗号的区域设置下也写出、读回JSON的数
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+			comma.NumberFormat.NumberDecimalSeparator = ",";
+			comma.NumberFormat.NumberGroupSeparator = ".";
+			CultureInfo.CurrentCulture = comma;
 			object o = null;
-			Serializer.FromJson(Serializer.ToJson(typeof(JsonSample), s), typeof(JsonSample), ref o);
+			try
+			{
+				Serializer.FromJson(Serializer.ToJson(typeof(JsonSample), s), typeof(JsonSample), ref o);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 			JsonSample back = (JsonSample)o;
 
 			Assert.Equal(3, back.id);
@@ -121,6 +172,7 @@ namespace jalberio.tests
 			Assert.Equal(s.names, back.names);
 			Assert.Equal(s.words, back.words);
 			Assert.Equal(s.letters, back.letters);
+			Assert.Equal(1.5f, back.share);
 		}
 
 		[Fact]

@@ -108,8 +108,8 @@ namespace jalberio.server
 				public static void Main(string[] args)
 				{
 						Server server = new Server(ushort.Parse(args[0]));
-						server.Start();
-						server.Run();
+						if(server.Start())
+								server.Run();
 				}
 		} // endof class Server
 } // endof namespace
