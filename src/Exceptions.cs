@@ -176,10 +176,8 @@ namespace jalberio
 		[ProtoMember(1)]
 		public string interface_name_ = "";
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionFactoryNotFound ():base(new error_code(10,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionFactoryNotFound (string interface_name):base(new error_code(10,(error_category)Exceptions.jalberio_category))
 		{
 			interface_name_ = interface_name;
@@ -190,10 +188,8 @@ namespace jalberio
 		[ProtoMember(1)]
 		public ulong protobuf_type;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionProtobufFactoryNotFound():base(new error_code(11,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionProtobufFactoryNotFound(ulong type):base(new error_code(11,(error_category)Exceptions.jalberio_category))
 		{
 			protobuf_type = type;
@@ -205,10 +201,8 @@ namespace jalberio
 		[ProtoMember(1)]
 		public string interface_name_ = "";
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionFactoryAlreadyRegistered ():base(new error_code(13,(error_category)Exceptions.jalberio_category)){}
 		
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionFactoryAlreadyRegistered (string interface_name):base(new error_code(13,(error_category)Exceptions.jalberio_category))
 		{
 			interface_name_ = interface_name;
@@ -220,10 +214,8 @@ namespace jalberio
 		[ProtoMember(1)]
 		public string interface_name_ = "";
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionProtobufFactoryAlreadyRegistered():base(new error_code(14,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionProtobufFactoryAlreadyRegistered(string interface_name):base(new error_code(14,(error_category)Exceptions.jalberio_category))
 		{
 			interface_name_ = interface_name;
@@ -236,10 +228,8 @@ namespace jalberio
 		[ProtoMember(1)]
 		public long id_;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionObjectIdInUse():base(new error_code(2,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionObjectIdInUse(long id):base(new error_code(2,(error_category)Exceptions.jalberio_category))
 		{
 			id_ = id;
@@ -251,10 +241,8 @@ namespace jalberio
 		[ProtoMember(1)]
 		public long id_;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionObjectNotExist () : base(new error_code(3,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionObjectNotExist (long id) : base(new error_code(3,(error_category)Exceptions.jalberio_category))
 		{
 			id_ = id;
@@ -268,10 +256,8 @@ namespace jalberio
 		[ProtoMember(2)]
 		public Int32 method_id_;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionStackOverflow ():base(new error_code(16,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionStackOverflow (long id,Int32 method_id):base(new error_code(16,(error_category)Exceptions.jalberio_category))
 		{
 			id_ = id;
@@ -281,7 +267,6 @@ namespace jalberio
 
 	public class ExceptionOutOfResources  : system_exception
 	{
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionOutOfResources():base(new error_code(5,(error_category)Exceptions.jalberio_category)){}
 	}
 
@@ -290,10 +275,8 @@ namespace jalberio
 		[ProtoMember(1)]
 		public UInt16 port_;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionAddrInUse():base(new error_code(17,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionAddrInUse(UInt16 port):base(new error_code(17,(error_category)Exceptions.jalberio_category))
 		{
 			port_ = port;
@@ -302,16 +285,13 @@ namespace jalberio
 
 	public class ExceptionConnectionAbort  : network_exception
 	{
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionConnectionAbort():base(new error_code(18,(error_category)Exceptions.jalberio_category)){}
 	}
 
 	public class ExceptionConnectionRefuse  : network_exception
 	{
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionConnectionRefuse():base(new error_code(19,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionConnectionRefuse(string message):base(new error_code(19,(error_category)Exceptions.jalberio_category))
 		{
 			what_ = message;
@@ -320,11 +300,9 @@ namespace jalberio
 
 	public class ExceptionStreamError  : network_exception
 	{
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionStreamError():base(new error_code(8,(error_category)Exceptions.jalberio_category))
 		{}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionStreamError(string message,object witch):base(new error_code(8,(error_category)Exceptions.jalberio_category))
 		{
 			what_ = message;
@@ -336,13 +314,11 @@ namespace jalberio
 		[ProtoMember(1)]
 		public int code_;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionDestUnreachable() : base(new error_code(1,(error_category)Exceptions.jalberio_category))
 		{
 		
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionDestUnreachable(int code) : base(new error_code(1,(error_category)Exceptions.jalberio_category))
 		{
 			code_ = code;
@@ -356,10 +332,8 @@ namespace jalberio
 		[ProtoMember(2)]
 		public Int32 method_id_;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionOperationNotExist():base(new error_code(4,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionOperationNotExist(string interface_name,Int32 method_id):base(new error_code(4,(error_category)Exceptions.jalberio_category))
 		{
 			interface_name_=interface_name;
@@ -374,11 +348,9 @@ namespace jalberio
 		[ProtoMember(2)]
 		public string method_name_ = "";
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionRequestTimeout():base(new error_code(6,(error_category)Exceptions.jalberio_category)){}
 
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ExceptionRequestTimeout(string interface_name,string method_name):base(new error_code(6,(error_category)Exceptions.jalberio_category))
 		{
 			interface_name_= interface_name;
@@ -388,19 +360,15 @@ namespace jalberio
 
 	public class InternerErrorException : system_exception
 	{
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  InternerErrorException():base(new error_code(7,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  InternerErrorException(string msg):base(new error_code(7,(error_category)Exceptions.jalberio_category),msg){}
 	}
 
 	public class UserUnknownException : user_exception
 	{
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  UserUnknownException():base(new error_code(20,(error_category)Exceptions.jalberio_category)){}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  UserUnknownException(string msg):base(new error_code(20,(error_category)Exceptions.jalberio_category),msg){}
 	}
 } // endof namespace

@@ -1,12 +1,10 @@
 namespace jalberio
 {
 	using global::System;
-	using global::System.Runtime.CompilerServices;
 
 	public class LoopbackConnection : NetConnection
 	{
 		#region LoopbackConnection LoopbackConnection(Endport)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public LoopbackConnection(Endport endport)
 			: base(null, endport)
 		{
@@ -14,7 +12,6 @@ namespace jalberio
 		#endregion
 		
 		#region void Send(NetPacket)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Send(NetPacket req)
 		{
 		}
@@ -22,7 +19,6 @@ namespace jalberio
 
 		
 		#region void Send(Request)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Send(Request req)
 		{
 			HandleRequest(req);
@@ -30,7 +26,6 @@ namespace jalberio
 		#endregion
 
 		#region void Send(Response)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Send(Response res)
 		{
 			HandleResponse(res);
@@ -38,14 +33,12 @@ namespace jalberio
 		#endregion
 
 		#region void Close()
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Close()
 		{
 		}
 		#endregion
 
 		#region string GetRemoteAddr()
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override string GetRemoteAddr()
 		{
             return "localhost";
@@ -53,7 +46,6 @@ namespace jalberio
 		#endregion
 
 		#region bool IsEstablished()
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override bool IsEstablished()
 		{
 			return true;
@@ -61,7 +53,6 @@ namespace jalberio
 		#endregion
 
 		#region ConnectionType GetConnectionType()
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override ConnectionType GetConnectionType()
 		{
 			return ConnectionType.CT_loopback;
@@ -69,7 +60,6 @@ namespace jalberio
 		#endregion
 
 		#region void HandleRequest(Request)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void HandleRequest(Request req)
 		{
 			req.conn = this;
@@ -86,7 +76,6 @@ namespace jalberio
 
 		#region void HandleResponse(Response)
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void HandleResponse(Response res)
 		{
 			res.conn = this;

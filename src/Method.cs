@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace jalberio
 {
     // 方法调用信息
@@ -10,7 +8,6 @@ namespace jalberio
 		public ushort _method_id;
 		public bool _oneway;
 		#region Method Method(string,ushort,bool,int)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Method(string method_name, ushort method_id, bool oneway, int time_out = 10000)
 		{
 			_method_name = method_name;
@@ -21,7 +18,6 @@ namespace jalberio
 		#endregion
 
 		#region ushort MethodId()
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public ushort MethodId()
 		{
 			return _method_id;
@@ -29,7 +25,6 @@ namespace jalberio
 		#endregion
 
 		#region void OneWay(bool)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void OneWay(bool oneway)
 		{
 			_oneway = oneway;
@@ -37,7 +32,6 @@ namespace jalberio
 		#endregion
 
 		#region bool OneWay()
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool OneWay()
 		{
 			return _oneway;
@@ -45,7 +39,6 @@ namespace jalberio
 		#endregion
 
 		#region void SetTimeout(int)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SetTimeout(int timeout)
 		{
 			_time_out = timeout;
@@ -53,7 +46,6 @@ namespace jalberio
 		#endregion
 
 		#region int Timeout()
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int Timeout()
 		{
 			return _time_out;
@@ -61,7 +53,6 @@ namespace jalberio
 		#endregion
 
 		#region string Name()
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string Name()
 		{
 			return _method_name;

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace jalberio
 {
@@ -12,7 +11,6 @@ namespace jalberio
 		int                     _length; 
 
 		#region N NetBuffer(byte[])
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public NetBuffer(byte[] b)
 		{
 			_buffer = b;
@@ -21,7 +19,6 @@ namespace jalberio
 		#endregion
 
 		#region N NetBuffer(int)
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public NetBuffer(int iniSize = 32)
 		{
 			_buffer = new byte[iniSize];
@@ -30,7 +27,6 @@ namespace jalberio
 		
 		#region void Swap(NetBuffer)
 		// 将缓冲区转交给buf，自身清空
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void Swap(NetBuffer buf)
 		{
 			buf._buffer = _buffer;
@@ -42,7 +38,6 @@ namespace jalberio
 
 		#region void Resize(int)
 		// 调整缓冲区大小, 如果当前缓冲区比指定长度小， 那么容量成倍增长直到不小于指定长度。
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void Resize(int size)
 		{
 			if (size <= capcity)
@@ -69,32 +64,26 @@ namespace jalberio
 		
 		#region byte[] buffer
 		public byte[] buffer {
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get { return _buffer;}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set { _buffer = value; }
 		}
 		#endregion
 
 		#region int capcity
 		public int capcity {
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get{ return  _buffer.Length;}
 		}
 		#endregion
 
 		#region int length
 		public int length{ 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get{ return _length;}
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			set{ _length=value;}
 		}
 		#endregion
 
 		#region byte[] data
 		public byte[] data	{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get 
 			{
 				if (length == capcity)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Timers;
 
 namespace jalberio
@@ -33,7 +32,6 @@ namespace jalberio
         public ErrorDelegte onConnectFail { get; set; }
         public ErrorDelegte onError { get; set; }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public NetConnection(IOService service, Endport endport)
         {
             ioService = service;
@@ -42,25 +40,21 @@ namespace jalberio
 
         #region connection implementation
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool IsEstablished()
         {
             return handshake_completed;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual ConnectionType GetConnectionType()
         {
             return ConnectionType.CT_outgoing;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual string GetRemoteAddr()
         {
             return remoteAddr;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Connect(string address, ushort port, int timeout)
         {
             this.bClosed = false;
@@ -79,7 +73,6 @@ namespace jalberio
             timer.Start();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnTimeOut(object sender, ElapsedEventArgs e)
         {
             timer.Stop();
@@ -88,13 +81,11 @@ namespace jalberio
             InvokeConnectFail(SocketError.TimedOut);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Send(NetPacket p)
         {
             RawSend(p);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Send(Request req)
         {
             NetPacket p = new NetPacket();
@@ -116,7 +107,6 @@ namespace jalberio
             RawSend(p);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Send(Response res)
         {
             NetPacket p = new NetPacket();
@@ -137,13 +127,11 @@ namespace jalberio
             RawSend(p);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RawSend(NetPacket p)
         {
             Send_msg(p);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Close()
         {
             try
@@ -160,7 +148,6 @@ namespace jalberio
         #endregion
 
         #region private implementation
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Send_msg(NetPacket p)
         {
             if (!p.encode(this.seed))
@@ -182,7 +169,6 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SendRelocated()
         {
             if (pkts.Count != 0)
@@ -193,14 +179,12 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void PostRecvHead()
         {
             NetPacket p = new NetPacket();
             socket.BeginReceive(p.headBuffer.buffer, 0, 16, SocketFlags.None, OnRecvHeadCompleted, p);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnConnect(global::System.IAsyncResult res)
         {
             try
@@ -220,7 +204,6 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnRecvHeadCompleted(global::System.IAsyncResult res)
         {
             try
@@ -254,7 +237,6 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnRecvBodyCompleted(global::System.IAsyncResult res)
         {
             try
@@ -282,7 +264,6 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Handle_packet_received(NetPacket pkt)
         {
             try
@@ -304,7 +285,6 @@ namespace jalberio
             this.PostRecvHead();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void handle_netpacket(NetPacket pkt)
         {
             try
@@ -590,21 +570,18 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnRequestReceived(Request request)
         {
             request.conn = this;
             _endport.Incoming(request);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnResponseReceived(Response response)
         {
             response.conn = this;
             ObjectProxy.Response(response);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void InvokeConnectSuccess()
         {
             global::System.Action<IOService> action = s =>
@@ -616,7 +593,6 @@ namespace jalberio
             ioService.Post(action);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnSendHeadCompleted(global::System.IAsyncResult res)
         {
             try
@@ -642,7 +618,6 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnSendBodyCompleted(global::System.IAsyncResult res)
         {
             try
@@ -668,7 +643,6 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnSendMsgCompleted(NetPacket packet)
         {
             lock (pkts)
@@ -678,7 +652,6 @@ namespace jalberio
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void InvokeSendError(SocketError err)
         {
             Close();
@@ -702,7 +675,6 @@ namespace jalberio
             });
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void InvokeConnectFail(SocketError err)
         {
             Close();
@@ -743,7 +715,6 @@ namespace jalberio
             return ret;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected void RegisterSession(SessionImp session)
         {
             if (!session_idTable.ContainsKey(session.GetSessionId()))
@@ -752,7 +723,6 @@ namespace jalberio
                 LogSystem<NetLog>.Error("session_id=" + session.GetSessionId(), new global::System.Exception());
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RemoveSession(int session_id)
         {
             if (session_idTable.ContainsKey(session_id))

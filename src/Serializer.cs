@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 
 namespace jalberio
 {
@@ -31,25 +30,21 @@ public class Serializer
     //desc protocol: [foo][bar]
     //[foo]: high 12bit for field index
     //[bar]: 4bit for data type
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static UInt16 ParseFieldIndex(UInt16 desc)
     {
         return (UInt16)(desc >> 4);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static DataType ParseDataType(UInt16 desc)
     {
         return (DataType)(desc & (ushort)0x0F);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     static UInt16 BuildFieldDesc(UInt16 a, DataType b)
     {
         return (UInt16)((a << 4) | (int)b);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     static void SaveTopData(int a, DataType b, NetOutStream c)
     {
         //when index is -1, dont need write header
@@ -60,7 +55,6 @@ public class Serializer
         }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static DataType GetDataType(Type type)
     {
         if (type == typeof(byte)) return DataType.DataType_VarInt;
@@ -87,7 +81,6 @@ public class Serializer
         return DataType.DataType_ProtoBuffer;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SkipBuffer(int index, NetInStream s)
     {
         UInt16 field_desc = (UInt16)s.ReadCount();
@@ -98,7 +91,6 @@ public class Serializer
         SkipBuffer(data_type, s);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SkipBuffer(DataType data_type, NetInStream ins)
     {
         switch (data_type)
@@ -174,7 +166,6 @@ public class Serializer
         }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static FieldInfo GetProperty(Type type, UInt16 index, ref bool binary, ref bool json)
     {
         FieldInfo[] fis = type.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -198,7 +189,6 @@ public class Serializer
         return null;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static T Load<T>(NetInStream s, int index)
     {
         object o = default(T);
@@ -207,7 +197,6 @@ public class Serializer
     }
 
     //load
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Load(NetInStream s, int index, Type type, ref object o)
     {
         UInt16 field_desc = (UInt16)s.ReadCount();
@@ -218,7 +207,6 @@ public class Serializer
         Load(s, data_type, type, ref o);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Load(NetInStream s, DataType data_type, Type type, ref object o)
     {
         if (type == typeof(byte))
@@ -494,13 +482,11 @@ public class Serializer
     }
 
     //save
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Save<T>(NetOutStream s, int index, T data)
     {
         Save(s, index, data == null ? typeof(T) : data.GetType(), data);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Save(NetOutStream s, int index, Type type, object o)
     {
         if (type == typeof(byte))
@@ -757,7 +743,6 @@ public class Serializer
     }
 
     //-------------------------------- json --------------------------------
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static string ToJson(Type type, object o)
     {
         if (type == typeof(byte))
@@ -895,7 +880,6 @@ public class Serializer
         }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool FromJson(string str, Type type, ref object o)
     {
         //base value
@@ -1062,7 +1046,6 @@ public class Serializer
     }
 
     //json helper
-    [MethodImpl(MethodImplOptions.NoInlining)]
     static bool JsonList(string json, out List<string> jl)
     {
         SimpleJSON.JSONNode obbb = SimpleJSON.JSONNode.Parse(json);
@@ -1081,7 +1064,6 @@ public class Serializer
         return true;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     static bool JsonMap(string json, out Dictionary<string, string> jm)
     {
         SimpleJSON.JSONNode obbb = SimpleJSON.JSONNode.Parse(json);
@@ -1107,7 +1089,6 @@ public class Serializer
         return true;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     static string UnquotString(string str)
     {
         if (str.StartsWith("\"") && str.EndsWith("\""))

@@ -6,20 +6,15 @@ namespace jalberio
 	{
 		private Endport endport_;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  Executor(Endport endport)
 		{
 			endport_ = endport;
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public virtual void Init()									{ }
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public virtual void Execute(Request req)						{ }
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public virtual void Teardown()								{ }
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Dispatch(Request req)
 		{
 			Response response = new Response();
@@ -139,7 +134,6 @@ namespace jalberio
 			}
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void Process(Servlet servlet, Request req, NetInStream ins, NetOutStream os)
 		{
 			servlet.Process(ins, os, req.header.method_id, req.header.service_type);
@@ -149,13 +143,11 @@ namespace jalberio
 	public class ThreadExecutor : Executor
 	{
 		IOService io_service_;
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  ThreadExecutor(Endport endport, IOService io_service) : base(endport) 
 		{ 
 			io_service_ = io_service;
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public override void Execute(Request req) 
 		{
 			io_service_.Post(s=>Dispatch(req)); 

@@ -27,18 +27,14 @@ namespace jalberio
 		private NetBuffer buff_;
 		private NetBuffer oos_buff_ = new NetBuffer(48);
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public virtual void NotifyReady			() {}
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public virtual void NotifyException		() {}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public Call()
 		{
 			os_ = new NetOutStream(oos_buff_);
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public Call(UInt16 method_id, bool one_way)
 		{
 			_method_id = method_id;
@@ -47,52 +43,40 @@ namespace jalberio
 			os_ = new NetOutStream(oos_buff_);
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void SetDebugInfo(string inf_name, string method_name)
 		{
 			_service_name = inf_name;
 			_method_name = method_name;
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Id(UInt32 id)
 		{
 			_call_id = id;
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public bool Oneway			() { return _one_way; }
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public bool Ready			() { return _ready; }
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public bool Exception		() { return _hasexception; }
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public UInt32 Id			() { return _call_id; }
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public UInt16 MethodId	() { return _method_id; }
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void SetServiceType(byte type) { _service_type = type; }
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void SetCount(int count)
 		{
 			os_.WriteCount(count);
 		}
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Set(int index, object obj)
 		{
 			Serializer.Save(os_, index, obj.GetType(), obj);
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public T Get<T>(int index)
 		{
 			return (T)Get(index, typeof(T));
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public object Get(int index, Type type)
 		{
 			object _obj = null;
@@ -118,22 +102,18 @@ namespace jalberio
 			return _obj;
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public NetInStream GetInStream()
 		{
 			return new NetInStream(buff_);
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Outgoing(NetBuffer os) { oos_buff_.Swap(os); }
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void WaitTimeout(int timeout)
 		{
 			_time_out_tick = DateTime.Now.AddMilliseconds(timeout).Ticks;
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Incoming(NetBuffer buf)
 		{
 			buff_ = buf;
@@ -141,7 +121,6 @@ namespace jalberio
 			NotifyReady();
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Timeout()
 		{
 			SystemLog.Error("timeout call_id=" + _call_id + ",method_name=" + _method_name);
@@ -149,7 +128,6 @@ namespace jalberio
 			Exception((runtime_exception)ex);
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Exception(runtime_exception e)
 		{
 			_exception = e;
@@ -158,7 +136,6 @@ namespace jalberio
 			return;
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public bool CheckTimeout(Int64 tick)
 		{
 			if (_time_out_tick != 0 && tick >= _time_out_tick)
@@ -172,13 +149,10 @@ namespace jalberio
 	//同步调用
 	public class SyncCall : Call
 	{
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public SyncCall(UInt16 method_id) : base(method_id, false) { }
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public override void NotifyException() { _hasexception = true; }
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void ThrowException()
 		{
 			throw _exception;
@@ -190,12 +164,10 @@ namespace jalberio
 	{
 		public Callback<runtime_exception> onException;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public AsyncCall()
 		{
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Init(UInt16 method_id, bool one_way, Callback<runtime_exception> exception_callback)
 		{
 			_method_id = method_id;
@@ -203,7 +175,6 @@ namespace jalberio
 			onException = exception_callback;
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public override void NotifyException()
 		{
 			_hasexception = true;

@@ -18,11 +18,8 @@ public sealed class TimeSnapshot
 	[ThreadStatic] static TimeSnapshot s_instance = null;
 	static TimeSnapshot getInstance() { return s_instance==null?(s_instance=new TimeSnapshot()):s_instance; }
 	
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public static void Start() { getInstance().start(); }
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public static long End() { return getInstance().end(); }
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public static long DoCheckPoint() { return getInstance().checkpoint(); }
 	
 	      void start() { 

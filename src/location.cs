@@ -14,11 +14,9 @@ namespace jalberio
 		[ProtoMember(3)]
 		public List<Addr> addrs = new List<Addr>();
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public  Location()
 		{}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public Location(Int64 id, string inf_name)
 		{
 			identity = id;

@@ -6,7 +6,6 @@ namespace jalberio
     {
 		public static LogSystemOutputDelegation OnOutput;
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		protected static void Output(Type sender , Log_Type type, string msg)
 		{
 			if (OnOutput!= null )
@@ -18,26 +17,22 @@ namespace jalberio
 
 	public class LogSystem<T> : LogSystemBase
 	{
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static void Debug(string format, params object[] args)
 		{
 			string msg = args.Length == 0 ? "[Debug]:" + format : string.Format("[Debug]:" + format, args);
 			Output(typeof(T), Log_Type.LT_Debug, msg);
 		}
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static void Info(string format, params object[] args)
 		{
 			string msg = args.Length == 0 ? "[Info]:" + format : string.Format("[Info]:" + format, args);
 			Output(typeof(T), Log_Type.LT_Info, msg);
 		}
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static void Warn(string format, params object[] args)
 		{
 			string msg = args.Length == 0 ? "[Warn]:" + format : string.Format("[Warn]:" + format, args);
 			Output(typeof(T), Log_Type.LT_Warn, msg);
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static void Error(string format, params object[] args)
 		{
 			string msg = args.Length == 0 ? "[Error]:" + format : string.Format("[Error]:" + format, args);
@@ -52,7 +47,6 @@ namespace jalberio
 			Output(typeof(T), Log_Type.LT_Error, msg);
 		}
 
-		[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static void Assert(bool check, string format, params object[] args)
 		{
 			if (!check)
