@@ -7,7 +7,6 @@ namespace jalberio
 		public int _time_out;
 		public ushort _method_id;
 		public bool _oneway;
-		#region Method Method(string,ushort,bool,int)
 		public Method(string method_name, ushort method_id, bool oneway, int time_out = 10000)
 		{
 			_method_name = method_name;
@@ -15,48 +14,35 @@ namespace jalberio
 			_oneway = oneway;
 			_time_out = time_out;
 		}
-		#endregion
 
-		#region ushort MethodId()
 		public ushort MethodId()
 		{
 			return _method_id;
 		}
-		#endregion
 
-		#region void OneWay(bool)
 		public void OneWay(bool oneway)
 		{
 			_oneway = oneway;
 		}
-		#endregion
 
-		#region bool OneWay()
 		public bool OneWay()
 		{
 			return _oneway;
 		}
-		#endregion
 
-		#region void SetTimeout(int)
 		public void SetTimeout(int timeout)
 		{
 			_time_out = timeout;
 		}
-		#endregion
 
-		#region int Timeout()
 		public int Timeout()
 		{
 			return _time_out;
 		}
-		#endregion
 
-		#region string Name()
 		public string Name()
 		{
 			return _method_name;
 		}
-		#endregion
 	}
 }

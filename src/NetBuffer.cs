@@ -10,22 +10,17 @@ namespace jalberio
 		byte[]                  _buffer;
 		int                     _length; 
 
-		#region N NetBuffer(byte[])
 		public NetBuffer(byte[] b)
 		{
 			_buffer = b;
 			_length = b.Length;
 		}
-		#endregion
 
-		#region N NetBuffer(int)
 		public NetBuffer(int iniSize = 32)
 		{
 			_buffer = new byte[iniSize];
 		}
-		#endregion
 		
-		#region void Swap(NetBuffer)
 		// 将缓冲区转交给buf，自身清空
 		public void Swap(NetBuffer buf)
 		{
@@ -34,9 +29,7 @@ namespace jalberio
 			_buffer = null;
 			_length = 0;
 		}
-		#endregion
 
-		#region void Resize(int)
 		// 调整缓冲区大小, 如果当前缓冲区比指定长度小， 那么容量成倍增长直到不小于指定长度。
 		public void Resize(int size)
 		{
@@ -60,29 +53,21 @@ namespace jalberio
 
 			_buffer = nbuffer;
 		}
-		#endregion
 		
-		#region byte[] buffer
 		public byte[] buffer {
 			get { return _buffer;}
 			set { _buffer = value; }
 		}
-		#endregion
 
-		#region int capcity
 		public int capcity {
 			get{ return  _buffer.Length;}
 		}
-		#endregion
 
-		#region int length
 		public int length{ 
 			get{ return _length;}
 			set{ _length=value;}
 		}
-		#endregion
 
-		#region byte[] data
 		public byte[] data	{
 			get 
 			{
@@ -96,6 +81,5 @@ namespace jalberio
 				return bd;
 			}
 		}
-		#endregion
 	}
 }
