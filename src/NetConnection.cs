@@ -89,7 +89,7 @@ namespace jalberio
         public virtual void Send(Request req)
         {
             NetPacket p = new NetPacket();
-            p.msgId = 12345;
+            p.msgId = Protocal.MSG_ID_REQUEST;
 
             SessionImp session = GetSession(req.header.session);
 
@@ -110,7 +110,7 @@ namespace jalberio
         public virtual void Send(Response res)
         {
             NetPacket p = new NetPacket();
-            p.msgId = 54321;
+            p.msgId = Protocal.MSG_ID_RESPONSE;
 
             SessionImp session = GetSession(res.header.session);
             if (session == null)
@@ -210,7 +210,7 @@ namespace jalberio
             {
                 int read = socket.EndReceive(res);
                 if (read == 0)
-                    throw new SocketException(10054);
+                    throw new SocketException((int)SocketError.ConnectionReset);
 
                 NetPacket pkt = res.AsyncState as NetPacket;
                 pkt.headBuffer.length += read;
@@ -243,7 +243,7 @@ namespace jalberio
             {
                 int read = socket.EndReceive(res);
                 if (read == 0)
-                    throw new SocketException(10054);
+                    throw new SocketException((int)SocketError.ConnectionReset);
 
                 NetPacket pkt = res.AsyncState as NetPacket;
                 pkt.bodyBuffer.length += read;
@@ -289,7 +289,7 @@ namespace jalberio
         {
             try
             {
-                if (pkt.msgId == 12345)
+                if (pkt.msgId == Protocal.MSG_ID_REQUEST)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     Request req = new Request();
@@ -314,7 +314,7 @@ namespace jalberio
                     LogSystem<NetLog>.Debug(" recv request:f(" + req.header.call_id + ") o(" + req.header.obj_id + ") m(" + req.header.method_id + ")");
                     this.OnRequestReceived(req);
                 }
-                else if (pkt.msgId == 54321)
+                else if (pkt.msgId == Protocal.MSG_ID_RESPONSE)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     Response res = new Response();
@@ -339,7 +339,7 @@ namespace jalberio
                     LogSystem<NetLog>.Debug(" recv response:f(" + res.header.call_id + ") res(" + res.header.result + ")");
                     this.OnResponseReceived(res);
                 }
-                else if (pkt.msgId == 1234)
+                else if (pkt.msgId == Protocal.MSG_ID_HEARTBEAT)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     int _session_id = 0;
@@ -352,7 +352,7 @@ namespace jalberio
                     else
                         LogSystem<NetLog>.Error("heartbeat vir session null");
                 }
-                else if (pkt.msgId == 23456)
+                else if (pkt.msgId == Protocal.MSG_ID_HANDSHAKE_REQUEST)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     string challenge = null;
@@ -361,7 +361,7 @@ namespace jalberio
                     string challenge_answer = CryptUtil.Challenge(challenge);
 
                     NetPacket response = new NetPacket();
-                    response.msgId = 34567;
+                    response.msgId = Protocal.MSG_ID_HANDSHAKE_RESPONSE;
                     response.seq = 0;
                     NetOutStream os = new NetOutStream(response.bodyBuffer);
                     os.Write(0);
@@ -369,7 +369,7 @@ namespace jalberio
 
                     Send(response);
                 }
-                else if (pkt.msgId == 45678)
+                else if (pkt.msgId == Protocal.MSG_ID_HANDSHAKE_COMPLETE)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     stream.Read(out this.seed);
@@ -377,7 +377,7 @@ namespace jalberio
                     LogSystem<NetLog>.Debug(" recv handshake_complete [" + remoteAddr + "]:seed=" + this.seed);
                     SessionImp.ConnectEstablished(this, 0, null, false, null);
                 }
-                else if (pkt.msgId == 456)
+                else if (pkt.msgId == Protocal.MSG_ID_REBUILD_TUNNEL_RET)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     int futurd_id = 0;
@@ -394,7 +394,7 @@ namespace jalberio
 
                     LogSystem<NetLog>.Debug(" recv rebuild_session_ret [" + remoteAddr + "]:session_id=" + old_session_id);
 
-                    if (futurd_id == 0)
+                    if (futurd_id == (int)InternalMsgConst.EC_Success)
                     {
                         SessionImp old_session = System.Instance.GetSessionManager().RemoveOutgoingSession(service_addr.ToString(), old_session_id);
 
@@ -420,7 +420,7 @@ namespace jalberio
 
                         SessionImp.ConnectEstablished(this, timestamp, old_session, true, null);
                     }
-                    else if (futurd_id == 3)
+                    else if (futurd_id == (int)InternalMsgConst.EC_SessionExists)
                     {
                         SessionImp session = System.Instance.GetSessionManager().GetOutgoingSession(service_addr.ToString(), old_session_id);
                         SessionImp.ConnectEstablished(this, timestamp, session, true, null);
@@ -431,7 +431,7 @@ namespace jalberio
                         SessionImp.ConnectFailed(this);
                     }
                 }
-                else if (pkt.msgId == 234)
+                else if (pkt.msgId == Protocal.MSG_ID_CREATE_TUNNEL_RET)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     int futurd_id = 0;
@@ -461,7 +461,7 @@ namespace jalberio
                     }
 
                     LogSystem<NetLog>.Info(" recv create_session_ret [" + remoteAddr + "]:session_id=" + session_id + ",result=" + futurd_id);
-                    if (futurd_id == 0)
+                    if (futurd_id == (int)InternalMsgConst.EC_Success)
                     {
                         SessionImp session = SessionImp.GetWaitingBuildSession((long)timestamp);
 
@@ -485,7 +485,7 @@ namespace jalberio
                         session.SetTrustable(true);
                         SessionImp.ConnectEstablished(this, timestamp, session, true, bonds);
                     }
-                    else if (futurd_id == 3)
+                    else if (futurd_id == (int)InternalMsgConst.EC_SessionExists)
                     {
                         SessionImp session = System.Instance.GetSessionManager().GetOutgoingSession(service_addr.ToString(), session_id);
                         SessionImp.ConnectEstablished(this, timestamp, session, true, bonds);
@@ -496,7 +496,7 @@ namespace jalberio
                         SessionImp.ConnectFailed(this);
                     }
                 }
-                else if (pkt.msgId == 1111)
+                else if (pkt.msgId == Protocal.MSG_ID_CLOSE_TUNNEL)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     int session_id = 0;
@@ -516,7 +516,7 @@ namespace jalberio
 
                     Close();
                 }
-                else if (pkt.msgId == 678)
+                else if (pkt.msgId == Protocal.MSG_ID_SET_SESSION_ATTRIBUTE)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     int session_id = 0;
@@ -524,7 +524,7 @@ namespace jalberio
                     stream.Read(out session_id);
                     stream.Read(out attribute);
 
-                    if (attribute == 4)
+                    if (attribute == (int)InternalMsgConst.SET_SESSION_DESTROY_ON_CLOSED)
                     {
                         bool destroy_on_close = false;
                         stream.Read(out destroy_on_close);
@@ -540,7 +540,7 @@ namespace jalberio
                         }
                     }
                 }
-                else if (pkt.msgId == 2222)
+                else if (pkt.msgId == Protocal.MSG_ID_CONNECTION_CLOSED)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
                     int session_id = 0;

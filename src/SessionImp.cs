@@ -446,7 +446,7 @@ namespace jalberio {
 		if (_conn != null)
 		{
 			NetPacket packet = new NetPacket();
-			packet.msgId = 1111;
+			packet.msgId = Protocal.MSG_ID_CLOSE_TUNNEL;
 			packet.seq = 0;
 			NetOutStream os = new NetOutStream(packet.bodyBuffer);
 			os.Write(_sessionid);
@@ -466,7 +466,7 @@ namespace jalberio {
 		if(_conn!=null)
 		{
 			NetPacket packet = new NetPacket();
-			packet.msgId = 1234;
+			packet.msgId = Protocal.MSG_ID_HEARTBEAT;
 			packet.seq = 0;
 			NetOutStream os = new NetOutStream(packet.bodyBuffer);
 			os.Write(_sessionid);
@@ -492,7 +492,7 @@ namespace jalberio {
 	private void SendSessionReq(ObjectProxy proxy)
 	{
 		NetPacket packet = new NetPacket();
-		packet.msgId = 123;
+		packet.msgId = Protocal.MSG_ID_CREATE_TUNNEL_REQ;
 		packet.seq = 0;
 		NetOutStream os = new NetOutStream(packet.bodyBuffer);
 		os.Write(0);
@@ -507,7 +507,7 @@ namespace jalberio {
 	private void SendRebuildSession(ObjectProxy proxy)
 	{
 		NetPacket packet = new NetPacket();
-		packet.msgId = 345;
+		packet.msgId = Protocal.MSG_ID_REBUILD_TUNNEL_REQ;
 		packet.seq = 0;
 		NetOutStream os = new NetOutStream(packet.bodyBuffer);
 		os.Write(0);//requestid

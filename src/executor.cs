@@ -18,7 +18,7 @@ namespace jalberio
 		public void Dispatch(Request req)
 		{
 			Response response = new Response();
-			response.buff = new NetBuffer(64);
+			response.buff = new NetBuffer(Protocal.DEFAULT_BUFFER_LENGTH);
 			
 			response.header.call_id = req.header.call_id;
 			response.header.session = req.header.session;
@@ -50,53 +50,53 @@ namespace jalberio
 					{
 						Process(servlet, req, ins, os);
 					}
-					response.header.result = 1;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_OK;
 				}
 				catch (InternerErrorException e)
 				{
-					response.header.result = 2;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
 					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: InternerErrorException: " + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (ExceptionOperationNotExist e)
 				{
-					response.header.result = 2;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
 					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: ExceptionOperationNotExist:" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (ExceptionStackOverflow e)
 				{
-					response.header.result = 2;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
 					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: ExceptionStackOverflow:" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (ExceptionOutOfResources e)
 				{
-					response.header.result = 2;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
 					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: ExceptionOutOfResources:" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (ExceptionStreamError e)
 				{
-					response.header.result = 2;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
 					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: ExceptionStreamError:" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (system_exception e)
 				{
-					response.header.result = 2;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
 					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
 					SystemLog.Debug("Executor.Dispatch exception: " + e.GetType().Name + ":" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (user_exception e)
 				{
-					response.header.result = 3;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_EXCEPTION;
 					os.Write(Hash.hash64(e.GetType().Name));
 					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
 					SystemLog.Debug("Executor.Dispatch exception: " + e.GetType().Name + ":" + Serializer.ToJson(e.GetType(), e));
@@ -104,7 +104,7 @@ namespace jalberio
 				catch (Exception e)
 				{
 					InternerErrorException interner_err = new InternerErrorException(e.ToString());
-					response.header.result = 2;
+					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(interner_err.GetType().Name));
 					Serializer.Save(os, (Int32)(-1), interner_err.GetType(), interner_err);
 					SystemLog.Error("unknown exception: {0}",e);
@@ -119,7 +119,7 @@ namespace jalberio
 			else
 			{
 				ExceptionObjectNotExist e = new ExceptionObjectNotExist(req.header.obj_id);
-				response.header.result = 2;
+				response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 				os.Write(Hash.hash64(e.GetType().Name));
 				Serializer.Save(os, (Int32)(-1), e.GetType(), e);
 				SystemLog.Warn("object not exist:" + req.header.obj_id);

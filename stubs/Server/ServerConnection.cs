@@ -175,7 +175,7 @@ namespace jalberio.server
 								Console.WriteLine("session " + session_id);
 
 								answer.msgId = Protocal.MSG_ID_CREATE_TUNNEL_RET;
-								os.Write(0);
+								os.Write((int)InternalMsgConst.EC_Success);
 								os.Write(obj_id);
 								os.Write(session_id);
 								os.Write(session.GetAccesstoken());
