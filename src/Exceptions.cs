@@ -176,9 +176,9 @@ namespace jalberio
 		[ProtoMember(1)]
 		public string interface_name_ = "";
 
-		public  ExceptionFactoryNotFound ():base(new error_code(10,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionFactoryNotFound ():base(new error_code(10,Exceptions.jalberio_category)){}
 
-		public  ExceptionFactoryNotFound (string interface_name):base(new error_code(10,(error_category)Exceptions.jalberio_category))
+		public  ExceptionFactoryNotFound (string interface_name):base(new error_code(10,Exceptions.jalberio_category))
 		{
 			interface_name_ = interface_name;
 		}
@@ -188,9 +188,9 @@ namespace jalberio
 		[ProtoMember(1)]
 		public ulong protobuf_type;
 
-		public  ExceptionProtobufFactoryNotFound():base(new error_code(11,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionProtobufFactoryNotFound():base(new error_code(11,Exceptions.jalberio_category)){}
 
-		public  ExceptionProtobufFactoryNotFound(ulong type):base(new error_code(11,(error_category)Exceptions.jalberio_category))
+		public  ExceptionProtobufFactoryNotFound(ulong type):base(new error_code(11,Exceptions.jalberio_category))
 		{
 			protobuf_type = type;
 		}
@@ -201,9 +201,9 @@ namespace jalberio
 		[ProtoMember(1)]
 		public string interface_name_ = "";
 
-		public  ExceptionFactoryAlreadyRegistered ():base(new error_code(13,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionFactoryAlreadyRegistered ():base(new error_code(13,Exceptions.jalberio_category)){}
 		
-		public  ExceptionFactoryAlreadyRegistered (string interface_name):base(new error_code(13,(error_category)Exceptions.jalberio_category))
+		public  ExceptionFactoryAlreadyRegistered (string interface_name):base(new error_code(13,Exceptions.jalberio_category))
 		{
 			interface_name_ = interface_name;
 		}
@@ -214,9 +214,9 @@ namespace jalberio
 		[ProtoMember(1)]
 		public string interface_name_ = "";
 
-		public  ExceptionProtobufFactoryAlreadyRegistered():base(new error_code(14,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionProtobufFactoryAlreadyRegistered():base(new error_code(14,Exceptions.jalberio_category)){}
 
-		public  ExceptionProtobufFactoryAlreadyRegistered(string interface_name):base(new error_code(14,(error_category)Exceptions.jalberio_category))
+		public  ExceptionProtobufFactoryAlreadyRegistered(string interface_name):base(new error_code(14,Exceptions.jalberio_category))
 		{
 			interface_name_ = interface_name;
 		}
@@ -228,9 +228,9 @@ namespace jalberio
 		[ProtoMember(1)]
 		public long id_;
 
-		public  ExceptionObjectIdInUse():base(new error_code(2,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionObjectIdInUse():base(new error_code(2,Exceptions.jalberio_category)){}
 
-		public  ExceptionObjectIdInUse(long id):base(new error_code(2,(error_category)Exceptions.jalberio_category))
+		public  ExceptionObjectIdInUse(long id):base(new error_code(2,Exceptions.jalberio_category))
 		{
 			id_ = id;
 		}
@@ -241,9 +241,9 @@ namespace jalberio
 		[ProtoMember(1)]
 		public long id_;
 
-		public  ExceptionObjectNotExist () : base(new error_code(3,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionObjectNotExist () : base(new error_code(3,Exceptions.jalberio_category)){}
 
-		public  ExceptionObjectNotExist (long id) : base(new error_code(3,(error_category)Exceptions.jalberio_category))
+		public  ExceptionObjectNotExist (long id) : base(new error_code(3,Exceptions.jalberio_category))
 		{
 			id_ = id;
 		}
@@ -256,9 +256,9 @@ namespace jalberio
 		[ProtoMember(2)]
 		public Int32 method_id_;
 
-		public  ExceptionStackOverflow ():base(new error_code(16,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionStackOverflow ():base(new error_code(16,Exceptions.jalberio_category)){}
 
-		public  ExceptionStackOverflow (long id,Int32 method_id):base(new error_code(16,(error_category)Exceptions.jalberio_category))
+		public  ExceptionStackOverflow (long id,Int32 method_id):base(new error_code(16,Exceptions.jalberio_category))
 		{
 			id_ = id;
 			method_id_ = method_id;
@@ -267,7 +267,7 @@ namespace jalberio
 
 	public class ExceptionOutOfResources  : system_exception
 	{
-		public  ExceptionOutOfResources():base(new error_code(5,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionOutOfResources():base(new error_code(5,Exceptions.jalberio_category)){}
 	}
 
 	public class ExceptionAddrInUse  : network_exception
@@ -275,9 +275,9 @@ namespace jalberio
 		[ProtoMember(1)]
 		public UInt16 port_;
 
-		public  ExceptionAddrInUse():base(new error_code(17,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionAddrInUse():base(new error_code(17,Exceptions.jalberio_category)){}
 
-		public  ExceptionAddrInUse(UInt16 port):base(new error_code(17,(error_category)Exceptions.jalberio_category))
+		public  ExceptionAddrInUse(UInt16 port):base(new error_code(17,Exceptions.jalberio_category))
 		{
 			port_ = port;
 		}
@@ -285,14 +285,14 @@ namespace jalberio
 
 	public class ExceptionConnectionAbort  : network_exception
 	{
-		public  ExceptionConnectionAbort():base(new error_code(18,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionConnectionAbort():base(new error_code(18,Exceptions.jalberio_category)){}
 	}
 
 	public class ExceptionConnectionRefuse  : network_exception
 	{
-		public  ExceptionConnectionRefuse():base(new error_code(19,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionConnectionRefuse():base(new error_code(19,Exceptions.jalberio_category)){}
 
-		public  ExceptionConnectionRefuse(string message):base(new error_code(19,(error_category)Exceptions.jalberio_category))
+		public  ExceptionConnectionRefuse(string message):base(new error_code(19,Exceptions.jalberio_category))
 		{
 			what_ = message;
 		}
@@ -300,10 +300,10 @@ namespace jalberio
 
 	public class ExceptionStreamError  : network_exception
 	{
-		public  ExceptionStreamError():base(new error_code(8,(error_category)Exceptions.jalberio_category))
+		public  ExceptionStreamError():base(new error_code(8,Exceptions.jalberio_category))
 		{}
 
-		public  ExceptionStreamError(string message,object witch):base(new error_code(8,(error_category)Exceptions.jalberio_category))
+		public  ExceptionStreamError(string message,object witch):base(new error_code(8,Exceptions.jalberio_category))
 		{
 			what_ = message;
 		}
@@ -314,12 +314,12 @@ namespace jalberio
 		[ProtoMember(1)]
 		public int code_;
 
-		public  ExceptionDestUnreachable() : base(new error_code(1,(error_category)Exceptions.jalberio_category))
+		public  ExceptionDestUnreachable() : base(new error_code(1,Exceptions.jalberio_category))
 		{
 		
 		}
 
-		public  ExceptionDestUnreachable(int code) : base(new error_code(1,(error_category)Exceptions.jalberio_category))
+		public  ExceptionDestUnreachable(int code) : base(new error_code(1,Exceptions.jalberio_category))
 		{
 			code_ = code;
 		}
@@ -332,9 +332,9 @@ namespace jalberio
 		[ProtoMember(2)]
 		public Int32 method_id_;
 
-		public  ExceptionOperationNotExist():base(new error_code(4,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionOperationNotExist():base(new error_code(4,Exceptions.jalberio_category)){}
 
-		public  ExceptionOperationNotExist(string interface_name,Int32 method_id):base(new error_code(4,(error_category)Exceptions.jalberio_category))
+		public  ExceptionOperationNotExist(string interface_name,Int32 method_id):base(new error_code(4,Exceptions.jalberio_category))
 		{
 			interface_name_=interface_name;
 			method_id_=method_id;
@@ -348,10 +348,10 @@ namespace jalberio
 		[ProtoMember(2)]
 		public string method_name_ = "";
 
-		public  ExceptionRequestTimeout():base(new error_code(6,(error_category)Exceptions.jalberio_category)){}
+		public  ExceptionRequestTimeout():base(new error_code(6,Exceptions.jalberio_category)){}
 
 
-		public  ExceptionRequestTimeout(string interface_name,string method_name):base(new error_code(6,(error_category)Exceptions.jalberio_category))
+		public  ExceptionRequestTimeout(string interface_name,string method_name):base(new error_code(6,Exceptions.jalberio_category))
 		{
 			interface_name_= interface_name;
 			method_name_ = method_name;
@@ -360,15 +360,15 @@ namespace jalberio
 
 	public class InternerErrorException : system_exception
 	{
-		public  InternerErrorException():base(new error_code(7,(error_category)Exceptions.jalberio_category)){}
+		public  InternerErrorException():base(new error_code(7,Exceptions.jalberio_category)){}
 
-		public  InternerErrorException(string msg):base(new error_code(7,(error_category)Exceptions.jalberio_category),msg){}
+		public  InternerErrorException(string msg):base(new error_code(7,Exceptions.jalberio_category),msg){}
 	}
 
 	public class UserUnknownException : user_exception
 	{
-		public  UserUnknownException():base(new error_code(20,(error_category)Exceptions.jalberio_category)){}
+		public  UserUnknownException():base(new error_code(20,Exceptions.jalberio_category)){}
 
-		public  UserUnknownException(string msg):base(new error_code(20,(error_category)Exceptions.jalberio_category),msg){}
+		public  UserUnknownException(string msg):base(new error_code(20,Exceptions.jalberio_category),msg){}
 	}
 } // endof namespace

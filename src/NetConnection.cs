@@ -463,7 +463,7 @@ namespace jalberio
                     LogSystem<NetLog>.Info(" recv create_session_ret [" + remoteAddr + "]:session_id=" + session_id + ",result=" + futurd_id);
                     if (futurd_id == (int)InternalMsgConst.EC_Success)
                     {
-                        SessionImp session = SessionImp.GetWaitingBuildSession((long)timestamp);
+                        SessionImp session = SessionImp.GetWaitingBuildSession(timestamp);
 
                         if (session == null)
                         {

@@ -369,7 +369,7 @@ namespace jalberio {
 			foreach(var proxy in new List<ObjectProxy>(proxys.Value))
 			{
 				_waiting_build_session.Remove(proxy.identity());
-				if (proxy.GetSession() != null&&(object)(proxy.GetSession().GetConnection()) == (object)conn)
+				if (proxy.GetSession() != null&&proxy.GetSession().GetConnection() == conn)
 				{
 					((SessionImp)(proxy.GetSession())).InvokeDestroy(true);
 				}

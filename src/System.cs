@@ -102,7 +102,7 @@ namespace jalberio
 					io_service_.Poll();
 					ObjectProxy.CheckTimeout();
 					SessionImp.CheckTimeout();
-					session_manager_.Update((long)TimeUtility.currentTimeMillis);
+					session_manager_.Update(TimeUtility.currentTimeMillis);
 			}
 
 			public void				Stop()

@@ -56,49 +56,49 @@ namespace jalberio
 				{
 					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
-					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
+					Serializer.Save(os, -1, e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: InternerErrorException: " + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (ExceptionOperationNotExist e)
 				{
 					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
-					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
+					Serializer.Save(os, -1, e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: ExceptionOperationNotExist:" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (ExceptionStackOverflow e)
 				{
 					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
-					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
+					Serializer.Save(os, -1, e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: ExceptionStackOverflow:" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (ExceptionOutOfResources e)
 				{
 					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
-					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
+					Serializer.Save(os, -1, e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: ExceptionOutOfResources:" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (ExceptionStreamError e)
 				{
 					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
-					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
+					Serializer.Save(os, -1, e.GetType(), e);
 					SystemLog.Error("Executor.Dispatch exception: ExceptionStreamError:" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (system_exception e)
 				{
 					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(e.GetType().Name));
-					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
+					Serializer.Save(os, -1, e.GetType(), e);
 					SystemLog.Debug("Executor.Dispatch exception: " + e.GetType().Name + ":" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (user_exception e)
 				{
 					response.header.result = (int)Call.ResponseCode.RESPONSE_EXCEPTION;
 					os.Write(Hash.hash64(e.GetType().Name));
-					Serializer.Save(os, (Int32)(-1), e.GetType(), e);
+					Serializer.Save(os, -1, e.GetType(), e);
 					SystemLog.Debug("Executor.Dispatch exception: " + e.GetType().Name + ":" + Serializer.ToJson(e.GetType(), e));
 				}
 				catch (Exception e)
@@ -106,7 +106,7 @@ namespace jalberio
 					InternerErrorException interner_err = new InternerErrorException(e.ToString());
 					response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 					os.Write(Hash.hash64(interner_err.GetType().Name));
-					Serializer.Save(os, (Int32)(-1), interner_err.GetType(), interner_err);
+					Serializer.Save(os, -1, interner_err.GetType(), interner_err);
 					SystemLog.Error("unknown exception: {0}",e);
 				}
 
@@ -121,7 +121,7 @@ namespace jalberio
 				ExceptionObjectNotExist e = new ExceptionObjectNotExist(req.header.obj_id);
 				response.header.result = (int)Call.ResponseCode.RESPONSE_ERROR;
 				os.Write(Hash.hash64(e.GetType().Name));
-				Serializer.Save(os, (Int32)(-1), e.GetType(), e);
+				Serializer.Save(os, -1, e.GetType(), e);
 				SystemLog.Warn("object not exist:" + req.header.obj_id);
 			}
 

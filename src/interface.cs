@@ -124,8 +124,7 @@ namespace jalberio
 		public void Timeout()
 		{
 			SystemLog.Error("timeout call_id=" + _call_id + ",method_name=" + _method_name);
-			ExceptionRequestTimeout ex = new ExceptionRequestTimeout(_service_name,  _method_name);
-			Exception((runtime_exception)ex);
+			Exception(new ExceptionRequestTimeout(_service_name,  _method_name));
 		}
 
 		public void Exception(runtime_exception e)
