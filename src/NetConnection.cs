@@ -380,12 +380,12 @@ namespace jalberio
                 else if (pkt.msgId == Protocal.MSG_ID_REBUILD_TUNNEL_RET)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
-                    int futurd_id = 0;
-                    long timestamp = 0;
+                    int result = 0;
+                    long obj_id = 0;
                     int old_session_id = 0;
                     int new_session_id = 0;
-                    stream.Read(out futurd_id);
-                    stream.Read(out timestamp);
+                    stream.Read(out result);
+                    stream.Read(out obj_id);
                     stream.Read(out old_session_id);
                     stream.Read(out new_session_id);
 
@@ -394,7 +394,7 @@ namespace jalberio
 
                     LogSystem<NetLog>.Debug(" recv rebuild_session_ret [" + remoteAddr + "]:session_id=" + old_session_id);
 
-                    if (futurd_id == (int)InternalMsgConst.EC_Success)
+                    if (result == (int)InternalMsgConst.EC_Success)
                     {
                         SessionImp old_session = System.Instance.GetSessionManager().RemoveOutgoingSession(service_addr.ToString(), old_session_id);
 
@@ -418,29 +418,29 @@ namespace jalberio
                             return;
                         }
 
-                        SessionImp.ConnectEstablished(this, timestamp, old_session, true, null);
+                        SessionImp.ConnectEstablished(this, obj_id, old_session, true, null);
                     }
-                    else if (futurd_id == (int)InternalMsgConst.EC_SessionExists)
+                    else if (result == (int)InternalMsgConst.EC_SessionExists)
                     {
                         SessionImp session = System.Instance.GetSessionManager().GetOutgoingSession(service_addr.ToString(), old_session_id);
-                        SessionImp.ConnectEstablished(this, timestamp, session, true, null);
+                        SessionImp.ConnectEstablished(this, obj_id, session, true, null);
                     }
                     else
                     {
-                        LogSystem<NetLog>.Error("rebuild_session_ret failed! result=" + futurd_id);
+                        LogSystem<NetLog>.Error("rebuild_session_ret failed! result=" + result);
                         SessionImp.ConnectFailed(this);
                     }
                 }
                 else if (pkt.msgId == Protocal.MSG_ID_CREATE_TUNNEL_RET)
                 {
                     NetInStream stream = new NetInStream(pkt.bodyBuffer);
-                    int futurd_id = 0;
-                    long timestamp = 0;
+                    int result = 0;
+                    long obj_id = 0;
                     int session_id = 0;
                     string accesstoken = null;
                     string host_name = null;
-                    stream.Read(out futurd_id);
-                    stream.Read(out timestamp);
+                    stream.Read(out result);
+                    stream.Read(out obj_id);
                     stream.Read(out session_id);
                     stream.Read(out accesstoken);
 
@@ -460,10 +460,10 @@ namespace jalberio
                         bonds.Add(a);
                     }
 
-                    LogSystem<NetLog>.Info(" recv create_session_ret [" + remoteAddr + "]:session_id=" + session_id + ",result=" + futurd_id);
-                    if (futurd_id == (int)InternalMsgConst.EC_Success)
+                    LogSystem<NetLog>.Info(" recv create_session_ret [" + remoteAddr + "]:session_id=" + session_id + ",result=" + result);
+                    if (result == (int)InternalMsgConst.EC_Success)
                     {
-                        SessionImp session = SessionImp.GetWaitingBuildSession(timestamp);
+                        SessionImp session = SessionImp.GetWaitingBuildSession(obj_id);
 
                         if (session == null)
                         {
@@ -483,16 +483,16 @@ namespace jalberio
                         RegisterSession(session);
 
                         session.SetTrustable(true);
-                        SessionImp.ConnectEstablished(this, timestamp, session, true, bonds);
+                        SessionImp.ConnectEstablished(this, obj_id, session, true, bonds);
                     }
-                    else if (futurd_id == (int)InternalMsgConst.EC_SessionExists)
+                    else if (result == (int)InternalMsgConst.EC_SessionExists)
                     {
                         SessionImp session = System.Instance.GetSessionManager().GetOutgoingSession(service_addr.ToString(), session_id);
-                        SessionImp.ConnectEstablished(this, timestamp, session, true, bonds);
+                        SessionImp.ConnectEstablished(this, obj_id, session, true, bonds);
                     }
                     else
                     {
-                        LogSystem<NetLog>.Error("create_session_ret failed! result=" + futurd_id);
+                        LogSystem<NetLog>.Error("create_session_ret failed! result=" + result);
                         SessionImp.ConnectFailed(this);
                     }
                 }

@@ -20,7 +20,7 @@ namespace jalberio
 
 		private class AddrTemp
 		{
-			public SessionImp s;
+			public SessionImp session;
 			public bool ConFail = false;
 		}
 
@@ -117,15 +117,15 @@ namespace jalberio
 
 				foreach(AddrTemp addrTemp in addrsResultList_)
 				{
-					if(addrTemp.s != null)
-						addrTemp.s.SetCurRouteAddrIndex(0);
+					if(addrTemp.session != null)
+						addrTemp.session.SetCurRouteAddrIndex(0);
 					addrTemp.ConFail = false;
 				}
 
 				return;
 			}	
 			
-			session_ = addrsResultList_[index].s;
+			session_ = addrsResultList_[index].session;
 			if(session_ == null)
 			{
 				session_ = new SessionImp(proxyType_ == ProxyType.PROXY_ROUTED ? SessionEndpointType.SEPT_outgoingRoute : SessionEndpointType.SEPT_outgoing, location_.addrs[index]);
@@ -201,7 +201,7 @@ namespace jalberio
 				if(location_.addrs.Count != 0)
 				{
 					int index = new global::System.Random().Next() % location_.addrs.Count;
-					if(addrsResultList_[index].s == null)
+					if(addrsResultList_[index].session == null)
 					{
 						session_ = System.Instance.GetSessionManager().GetOutgoingSession(location_.addrs[index].ToString());
 						if(session_ == null)
@@ -220,7 +220,7 @@ namespace jalberio
 					}
 					else // 外面判断了没有正在建链,故 addresults不到s肯定是断线了 或者 addresults不为空 =》 需要找回ip一样的上次断线的s
 					{
-						session_ = addrsResultList_[index].s;
+						session_ = addrsResultList_[index].session;
 						if(!session_.IsEstablished())
 						{
 							Session s = System.Instance.GetSessionManager().GetOutgoingSession(location_.addrs[index].ToString());
@@ -390,8 +390,8 @@ namespace jalberio
 			{
 				if(location_.addrs[i].Equals(session_.GetConnAddr()))
 				{
-					if(addrsResultList_[i].s != session)
-						addrsResultList_[i].s = session_;
+					if(addrsResultList_[i].session != session)
+						addrsResultList_[i].session = session_;
 					break;
 				}
 			}
@@ -421,9 +421,9 @@ namespace jalberio
 			{
 				for(int i=0; i < location_.addrs.Count; ++i)
 				{
-					if(aa.s!=null && aa.s.GetConnAddr().Equals(location_.addrs[i]))
+					if(aa.session!=null && aa.session.GetConnAddr().Equals(location_.addrs[i]))
 					{
-						temp[i].s = aa.s;
+						temp[i].session = aa.session;
 						temp[i].ConFail = aa.ConFail;
 						break;
 					}
@@ -436,9 +436,9 @@ namespace jalberio
 		{
 			foreach(AddrTemp aa in addrsResultList_)
 			{
-				if(aa.s != null && aa.s.IsEstablished())
+				if(aa.session != null && aa.session.IsEstablished())
 				{
-					return aa.s;
+					return aa.session;
 				}
 			}
 			

@@ -40,18 +40,18 @@ public class Serializer
         return (DataType)(desc & (ushort)0x0F);
     }
 
-    static UInt16 BuildFieldDesc(UInt16 a, DataType b)
+    static UInt16 BuildFieldDesc(UInt16 index, DataType data_type)
     {
-        return (UInt16)((a << 4) | (int)b);
+        return (UInt16)((index << 4) | (int)data_type);
     }
 
-    static void SaveTopData(int a, DataType b, NetOutStream c)
+    static void SaveTopData(int index, DataType data_type, NetOutStream os)
     {
         //when index is -1, dont need write header
-        if ((Int16)a != -1) //warning: index type must be match
+        if ((Int16)index != -1) //warning: index type must be match
         {
-            UInt16 desc = BuildFieldDesc((UInt16)a, b);
-            c.WriteCount(desc);
+            UInt16 desc = BuildFieldDesc((UInt16)index, data_type);
+            os.WriteCount(desc);
         }
     }
 
@@ -1034,9 +1034,9 @@ public class Serializer
                         ProtoMemberAttribute pma = (ProtoMemberAttribute)atts[j];
                         if (pma != null && pma.getIndex() != 0 && jm.TryGetValue(fis[i].Name, out oneJson))
                         {
-                            object tt = fis[i].GetValue(o);
-                            FromJson(oneJson, fis[i].FieldType, ref tt);
-                            fis[i].SetValue(o, tt);
+                            object member = fis[i].GetValue(o);
+                            FromJson(oneJson, fis[i].FieldType, ref member);
+                            fis[i].SetValue(o, member);
                         }
                     }
                 }
@@ -1048,14 +1048,14 @@ public class Serializer
     //json helper
     static bool JsonList(string json, out List<string> jl)
     {
-        SimpleJSON.JSONNode obbb = SimpleJSON.JSONNode.Parse(json);
-        if (obbb == null)
+        SimpleJSON.JSONNode root = SimpleJSON.JSONNode.Parse(json);
+        if (root == null)
         {
             jl = null;
             return false;
         }
         jl = new List<string>();
-        IEnumerator e = obbb.Childs.GetEnumerator();
+        IEnumerator e = root.Childs.GetEnumerator();
         while (e.MoveNext())
         {
             SimpleJSON.JSONNode node = (SimpleJSON.JSONNode)e.Current;
@@ -1066,24 +1066,24 @@ public class Serializer
 
     static bool JsonMap(string json, out Dictionary<string, string> jm)
     {
-        SimpleJSON.JSONNode obbb = SimpleJSON.JSONNode.Parse(json);
-        if (obbb == null)
+        SimpleJSON.JSONNode root = SimpleJSON.JSONNode.Parse(json);
+        if (root == null)
         {
             jm = null;
             return false;
         }
         jm = new Dictionary<string, string>();
-        IEnumerator e = obbb.AsObject.GetEnumerator();
+        IEnumerator e = root.AsObject.GetEnumerator();
         while (e.MoveNext())
         {
-            KeyValuePair<string, SimpleJSON.JSONNode> tt = (KeyValuePair<string, SimpleJSON.JSONNode>)e.Current;
-            if (tt.Value.GetType() == typeof(SimpleJSON.JSONData))
+            KeyValuePair<string, SimpleJSON.JSONNode> member = (KeyValuePair<string, SimpleJSON.JSONNode>)e.Current;
+            if (member.Value.GetType() == typeof(SimpleJSON.JSONData))
             {
-                jm.Add(tt.Key, (string)tt.Value);
+                jm.Add(member.Key, (string)member.Value);
             }
             else
             {
-                jm.Add(tt.Key, tt.Value.ToString());
+                jm.Add(member.Key, member.Value.ToString());
             }
         }
         return true;
